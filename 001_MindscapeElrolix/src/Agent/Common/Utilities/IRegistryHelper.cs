@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Mindscape.Elrolix.Agent.Common.Utilities
+{
+    /// <summary>
+    /// Reads and writes environment variables held under a registry key.
+    /// </summary>
+    public interface IRegistryHelper
+    {
+        Dictionary<string, string> GetEnvironmentVariables(IRegistryKeyWrapper key);
+        void UpdateEnvironmentVariables(IRegistryKeyWrapper key, Dictionary<string, string> environmentVariables);
+    }
+}

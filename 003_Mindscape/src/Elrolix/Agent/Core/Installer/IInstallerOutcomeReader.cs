@@ -1,0 +1,10 @@
+namespace Elrolix.Agent.Core.Installer
+{
+    /// <summary>
+    /// Reads the summary of the latest installer outcome.
+    /// </summary>
+    public interface IInstallerOutcomeReader
+    {
+        InstallerOutcomeSummary ReadCurrent();
+    }
+}

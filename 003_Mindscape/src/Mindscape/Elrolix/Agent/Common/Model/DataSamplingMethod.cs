@@ -1,0 +1,8 @@
+namespace Mindscape.Elrolix.Agent.Common.Model;
+
+public enum DataSamplingMethod
+{
+    None,
+    Simple,
+    Thumbprint
+}

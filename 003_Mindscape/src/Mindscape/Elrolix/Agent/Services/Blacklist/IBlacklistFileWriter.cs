@@ -1,0 +1,6 @@
+namespace Mindscape.Elrolix.Agent.Services.Blacklist;
+
+public interface IBlacklistFileWriter
+{
+    bool WriteBlacklistFiles();
+}

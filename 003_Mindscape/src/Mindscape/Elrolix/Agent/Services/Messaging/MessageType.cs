@@ -1,0 +1,10 @@
+namespace Mindscape.Elrolix.Agent.Services.Messaging;
+
+public enum MessageType
+{
+    Stats,
+    Shutdown,
+    BlacklistUpdate,
+    SamplingSettingsUpdate,
+    SetDebugDataFlag,
+}

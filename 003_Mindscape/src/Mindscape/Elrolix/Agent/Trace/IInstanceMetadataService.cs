@@ -1,0 +1,7 @@
+namespace Mindscape.Elrolix.Agent.Trace;
+
+public interface IInstanceMetadataService
+{
+    InstanceMetadata GetInfo();
+    void LoadInfo();
+}

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Mindscape.Elrolix.Agent.Trace;
+
+public interface ITagPairSource
+{
+    IDictionary<string, string> GetTagPairs(int processId);
+}

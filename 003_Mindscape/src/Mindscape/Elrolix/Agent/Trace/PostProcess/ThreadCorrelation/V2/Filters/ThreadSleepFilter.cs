@@ -1,0 +1,29 @@
+using System;
+using System.Linq;
+using Mindscape.Elrolix.APM.Messages.Binary;
+
+namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.V2.Filters
+{
+    /// <summary>
+    /// Drops a bundle that only recorded a bare Thread.Sleep call.
+    /// </summary>
+    public class ThreadSleepFilter : ICorrelationBundleFilter
+    {
+        public bool Filter(DetailsBundle bundle)
+        {
+            if (bundle.Traces.Count() == 1
+                && bundle.PrimaryTrace != null
+                && bundle.PrimaryTrace.Calls.Count == 1)
+            {
+                var rootMethod = bundle.PrimaryTrace.FindMethodInfo(bundle.PrimaryTrace.EntryPoint.FunctionId);
+
+                if (rootMethod != null && rootMethod.FullName == "System.Threading.Thread::Sleep")
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+}
