@@ -12,7 +12,7 @@ public static class ClientSideIdentifierUtilities
     public static string Decode(string identifier)
     {
         var inner = Uri.UnescapeDataString(identifier);
-        return Uri.UnescapeDataString(Encoding.ASCII.GetString(Convert.FromBase64String(inner)));
+        return Uri.UnescapeDataString(global::System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(inner)));
     }
 
     /// <summary>
@@ -22,6 +22,6 @@ public static class ClientSideIdentifierUtilities
     public static string Encode(string identifier)
     {
         var inner = Uri.EscapeDataString(identifier);
-        return Convert.ToBase64String(Encoding.ASCII.GetBytes(inner));
+        return Convert.ToBase64String(global::System.Text.Encoding.ASCII.GetBytes(inner));
     }
 }
