@@ -14,7 +14,6 @@ using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Common.Logging;
 using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.Agent.Logging;
-using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Mindscape.Elrolix.Agent.Queue;
 using Mindscape.Elrolix.Agent.Sampling;
 using Mindscape.Elrolix.Agent.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Mindscape.Elrolix.Agent.Model.Binary;
-using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands;
 using Mindscape.Elrolix.Agent.Services;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Logging;
-using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands;
 using Mindscape.Elrolix.Agent.Services;

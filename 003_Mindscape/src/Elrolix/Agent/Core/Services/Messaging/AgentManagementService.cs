@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Mindscape.Elrolix.Agent.Model;
-using Mindscape.Elrolix.Agent.Serialization;
 using Mindscape.Elrolix.Agent.Services.Messaging;
 using Newtonsoft.Json;
 using Mindscape.Elrolix.Agent.Common.Agent;

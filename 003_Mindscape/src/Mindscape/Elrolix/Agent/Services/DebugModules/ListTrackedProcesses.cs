@@ -1,4 +1,3 @@
-using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Mindscape.Elrolix.Agent.Trace;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Newtonsoft.Json;

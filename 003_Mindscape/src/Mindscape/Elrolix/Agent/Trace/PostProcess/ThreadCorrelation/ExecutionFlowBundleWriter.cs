@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Mindscape.Elrolix.APM.Messages.Binary;
-using Mindscape.Elrolix.APM.Trace.PostProcess.ParallelAsync;
 using Mindscape.Elrolix.APM.Utilities;
 using Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.Parser;
 

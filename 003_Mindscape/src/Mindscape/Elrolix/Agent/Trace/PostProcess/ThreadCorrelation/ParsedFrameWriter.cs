@@ -1,4 +1,3 @@
-using Mindscape.Utilities.CallLogParser;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -30,10 +30,10 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
     /// </summary>
     private MethodPair GetRoot(MethodPair method, ITransformerContext context)
     {
-      if (((ProfiledCall) method.Call).ParentId == 0UL)
+      if (((ProfiledCall) method.Call).ParentId == 0)
         return method;
       MethodPair methodPair = context.GetById(((ProfiledCall) method.Call).ParentId);
-      while (methodPair?.Call != null && ((ProfiledCall) methodPair.Call).ParentId != 0UL)
+      while (methodPair?.Call != null && ((ProfiledCall) methodPair.Call).ParentId != 0)
         methodPair = context.GetById(((ProfiledCall) methodPair.Call).ParentId);
       return methodPair;
     }

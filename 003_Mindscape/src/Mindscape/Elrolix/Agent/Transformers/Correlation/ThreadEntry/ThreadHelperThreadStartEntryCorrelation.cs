@@ -8,7 +8,7 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
     public override bool Handles(MethodPair method)
     {
       // Only a root call (ParentId 0) counts as a thread start entry.
-      if (((ProfiledCall) method.Call).ParentId == 0UL && method.MethodInfo.ClassName == ThreadHelperClassName && method.MethodInfo.MethodName == ThreadStartMethodName)
+      if (((ProfiledCall) method.Call).ParentId == 0 && method.MethodInfo.ClassName == ThreadHelperClassName && method.MethodInfo.MethodName == ThreadStartMethodName)
         return true;
       return false;
     }

@@ -8,7 +8,7 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
     public override bool Handles(MethodPair method)
     {
       // Only a root dispatch call is handled, and only when its first child is ExecuteEntry.
-      if (((ProfiledCall) method.Call).ParentId == 0UL && method.MethodInfo.ClassName == ThreadPoolWorkQueueClassName && method.MethodInfo.MethodName == DispatchMethodName)
+      if (((ProfiledCall) method.Call).ParentId == 0 && method.MethodInfo.ClassName == ThreadPoolWorkQueueClassName && method.MethodInfo.MethodName == DispatchMethodName)
         return true;
       return false;
     }

@@ -1,0 +1,6 @@
+namespace Mindscape.Elrolix.APM.Messages.Binary;
+
+public class ProfiledExternalCall : ProfiledCall
+{
+    public int CallId { get; init; }
+}

@@ -1,0 +1,7 @@
+namespace Mindscape.Elrolix.APM.Messages.Binary;
+
+public enum TraceThreadType
+{
+    Synchronous = 0,
+    Asynchronous = 1
+}
