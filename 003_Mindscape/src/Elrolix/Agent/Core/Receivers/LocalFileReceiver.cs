@@ -95,7 +95,7 @@ public sealed class LocalFileReceiver(ILogger<LocalFileReceiver> logger)
                 {
                     // Each command line holds a JSON array of byte values, e.g. "┌ [4,0,1,2]"
                     // gives four bytes.
-                    var bytes = JsonSerializer.Deserialize<byte[]>(line[1..].Trim());
+                    var bytes = JsonSerializer.Deserialize<List<byte>>(line[1..].Trim()).ToArray();
                     await onReceive((ReadOnlyMemory<byte>)bytes, token);
                 }
             }
