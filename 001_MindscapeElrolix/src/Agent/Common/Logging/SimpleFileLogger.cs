@@ -22,9 +22,9 @@ namespace Mindscape.Elrolix.Agent.Common.Logging
 
         public void Log(string message)
         {
-            if (LogLevel > LogLevel.None)
+            if (LogLevel > LogLevel.Nothing)
             {
-                // Log writes at any level above None, unlike LogDebug, which needs Debug.
+                // Log writes at any level above Nothing, unlike LogDebug, which needs Debug.
                 WriteInternal(2, message);
             }
         }

@@ -18,6 +18,8 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
     {
         public event EventHandler? SettingsChanged;
 
+        public event EventHandler? SettingsReloaded;
+
         private readonly string _settingsFileName;
         private readonly ISettingsFileStore _settingsFileStore;
         private readonly ILogger _logger;
@@ -43,7 +45,7 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
             try
             {
                 // create it if it doesn't exist
-                if (!File.Exists(_settingsFileName))
+                if (!_settingsFileStore.FileExists(_settingsFileName))
                 {
                     _settingsFileStore.SaveFile(_settingsFileName, JsonSerializer.Serialize(new AgentSettings(), _jsonSettings));
                 }
@@ -53,6 +55,7 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
                 {
                     _agentSettings = new AgentSettings();
                     AutoSaveChanges();
+                    SettingsReloaded?.Invoke(this, EventArgs.Empty);
                     return;
                 }
                 _agentSettings = JsonSerializer.Deserialize<AgentSettings>(json, _jsonSettings);
@@ -81,6 +84,9 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
                 SettingsChanged?.Invoke(this, EventArgs.Empty);
                 _currentSettingsContent = json;
             }
+            // Raised after every reload, changed or not, so listeners can refresh what they derive
+            // from the settings.
+            SettingsReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         private void AutoSaveChanges()
@@ -155,6 +161,20 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
         public IProcessConfiguration[] GetAllConfigurations()
         {
             return _agentSettings!.ProcessConfiguration.Cast<IProcessConfiguration>().ToArray();
+        }
+
+        /// <summary>
+        /// Removes every stored entry for the process and saves; false when there was none.
+        /// </summary>
+        public bool RemoveConfiguration(ProcessType processType, string? identifier)
+        {
+            var removed = _agentSettings!.ProcessConfiguration.RemoveAll(c => c.ProcessType == processType && c.Identifier == identifier) > 0;
+            if (removed)
+            {
+                UpdateApiKeyToProcessConfigurationMap();
+                AutoSaveChanges();
+            }
+            return removed;
         }
 
         /// <summary>

@@ -20,6 +20,11 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
         /// </summary>
         event EventHandler SettingsChanged;
 
+        /// <summary>
+        /// Raised after every Reload, whether or not anything changed.
+        /// </summary>
+        event EventHandler SettingsReloaded;
+
         // Configurations
         IProcessConfiguration GetConfiguration(string identifier);
         IProcessConfiguration GetConfigurationByApiKey(string apiKey);
@@ -27,6 +32,10 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
         IProcessConfiguration[] GetConfigurations(ProcessType processType);
         IProcessConfiguration[] GetAllConfigurations();
         void SetConfiguration(ProcessType processType, IProfilerConfiguration configuration);
+        /// <summary>
+        /// Returns false when nothing was removed.
+        /// </summary>
+        bool RemoveConfiguration(ProcessType processType, string identifier);
         void SetSamplingConfiguration(
             IProcessConfiguration configuration,
             ISamplingSettings samplingSettings,

@@ -5,6 +5,8 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
     /// </summary>
     public interface ISettingsFileStore
     {
+        bool FileExists(string fileName);
+
         string LoadFile(string fileName);
 
         void SaveFile(string fileName, string fileContent);

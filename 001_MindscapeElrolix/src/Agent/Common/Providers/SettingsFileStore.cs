@@ -12,6 +12,11 @@ public class SettingsFileStore : ISettingsFileStore
         _rootLocation = rootLocation;
     }
 
+    public bool FileExists(string fileName)
+    {
+        return File.Exists(Path.Combine(_rootLocation, fileName));
+    }
+
     /// <summary>
     /// Returns null both when the file is absent and when the pattern matches more than one file.
     /// </summary>

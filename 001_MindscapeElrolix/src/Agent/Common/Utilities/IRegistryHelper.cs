@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.Win32;
 
 namespace Mindscape.Elrolix.Agent.Common.Utilities
 {
@@ -7,6 +8,7 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
     /// </summary>
     public interface IRegistryHelper
     {
+        RegistryKey GetRegistryKey(string keyPath);
         Dictionary<string, string> GetEnvironmentVariables(IRegistryKeyWrapper key);
         void UpdateEnvironmentVariables(IRegistryKeyWrapper key, Dictionary<string, string> environmentVariables);
     }

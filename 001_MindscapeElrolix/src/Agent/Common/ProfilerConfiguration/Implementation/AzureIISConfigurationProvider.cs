@@ -14,7 +14,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         private readonly string _applicationHostConfigurationPath;
 
         public AzureIISConfigurationProvider(ILogger logger, IAgentSettingsStore agentSettingsStore,
-            Version agentVersion) : base(logger, agentSettingsStore, agentVersion, true)
+            Version agentVersion) : base(logger, agentSettingsStore, true)
         {
             // Resolved once at construction, so a later change to APP_POOL_CONFIG is not seen.
             _applicationHostConfigurationPath = GetApplicationHostConfiguration();
@@ -36,6 +36,18 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         protected override bool IsEnabled(IISApplicationConfiguration appPoolConfig)
         {
             return true;
+        }
+
+        /// <summary>
+        /// Read from the pool's environmentVariables in the specified applicationHost config, as on
+        /// IIS 10.
+        /// </summary>
+        protected override string GetIISEnvironmentVariable(IISApplicationConfiguration appPoolConfig, string envVariableName)
+        {
+            using var localServer = GetServerManager();
+            var environmentVariables = IISTenConfigurationProvider.GetEnvironmentVariables(localServer, appPoolConfig.Name);
+
+            return (string) IISTenConfigurationProvider.FindElement(environmentVariables, "add", "name", envVariableName)?.GetAttributeValue("value");
         }
 
         private string GetApplicationHostConfiguration()

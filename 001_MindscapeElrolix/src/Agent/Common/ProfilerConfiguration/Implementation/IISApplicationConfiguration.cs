@@ -37,6 +37,8 @@ public class IISApplicationConfiguration : IProfilerConfiguration
                 {
                     WorkerProcessId = workerProcess.ProcessId;
                 }
+                // Every running or starting worker, as a pool may run several (web garden).
+                WorkerProcessIds.AddRange(applicationPool.WorkerProcesses.Where(wp => wp.State == WorkerProcessState.Running || wp.State == WorkerProcessState.Starting).Select(wp => wp.ProcessId));
             }
             catch (UnauthorizedAccessException)
             {
@@ -114,6 +116,18 @@ public class IISApplicationConfiguration : IProfilerConfiguration
     public string IdentitySid { get; set; }
 
     public int WorkerProcessId { get; set; }
+
+    public List<int> WorkerProcessIds { get; } = new List<int>();
+
+    /// <summary>
+    /// Set by whoever inspects the worker process; Unknown until then.
+    /// </summary>
+    public IISProfilerRuntimeFamily RuntimeFamily { get; set; }
+
+    /// <summary>
+    /// Applications across all sites that run in this pool, set by the provider that loads it.
+    /// </summary>
+    public int ApplicationCount { get; set; }
 
     /// <summary>
     /// Only pools on the v4.0 or v2.0 managed runtime can be modified; an empty value, meaning no

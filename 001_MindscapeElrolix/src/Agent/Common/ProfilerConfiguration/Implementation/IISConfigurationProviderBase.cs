@@ -50,6 +50,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
         continue;
 
       var appPoolConfig = new IISApplicationConfiguration(applicationPool, IsApplicationHostConfigSpecified);
+      appPoolConfig.ApplicationCount = localServer.Sites.Sum(site => site.Applications.Count(app => app.ApplicationPoolName == applicationPool.Name));
 
       var configurationNotCached = false;
       var agentConfig = AgentSettingsStore.GetConfiguration(ProcessType.AspNet, appPoolConfig.Identifier);

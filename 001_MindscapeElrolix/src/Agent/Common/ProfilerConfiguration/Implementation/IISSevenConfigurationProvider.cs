@@ -20,7 +20,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
         public IISSevenConfigurationProvider(ILogger logger, IAgentSettingsStore agentSettingsStore,
             IAgentPathConfiguration agentConfiguration, Version agentVersion)
-            : base(logger, agentSettingsStore, agentVersion, false)
+            : base(logger, agentSettingsStore, false)
         {
             _agentConfiguration = agentConfiguration;
         }
@@ -217,6 +217,15 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             var keyPath = appPoolConfig.IdentitySid + @"\Environment";
             var rootKey = registryHelper.GetRegistryKey(keyPath);
             return rootKey;
+        }
+
+        /// <summary>
+        /// The pool identity's Environment registry key holds the variables here, as Enable writes
+        /// them.
+        /// </summary>
+        protected override string GetIISEnvironmentVariable(IISApplicationConfiguration appPoolConfig, string envVariableName)
+        {
+            return GetRootKey(appPoolConfig, false)?.GetValue(envVariableName) as string;
         }
 
         protected override bool IsEnabled(IISApplicationConfiguration appPoolConfig)

@@ -86,7 +86,7 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
     return true;
   }
 
-  private static ConfigurationElementCollection GetEnvironmentVariables(ServerManager serverManager, string appPoolName)
+  internal static ConfigurationElementCollection GetEnvironmentVariables(ServerManager serverManager, string appPoolName)
   {
     var config = serverManager.GetApplicationHostConfiguration();
     var appPoolSection = config.GetSection("system.applicationHost/applicationPools");
@@ -159,7 +159,7 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
   /// keyValues holds attribute name and value pairs, for example ("name", "X"). Names and values
   /// are compared without regard to case. An odd count would index past the end of the array.
   /// </summary>
-  private static ConfigurationElement? FindElement(ConfigurationElementCollection collection, string elementTagName, params string[] keyValues)
+  internal static ConfigurationElement? FindElement(ConfigurationElementCollection collection, string elementTagName, params string[] keyValues)
   {
     foreach (var element in collection)
     {

@@ -1,5 +1,6 @@
 using System.ServiceProcess;
 using Mindscape.Elrolix.Agent.Common.Model;
+using Mindscape.Elrolix.APM.Messages.Binary;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 {
@@ -38,6 +39,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         public bool LowOverheadMode { get; set; }
 
         public string Identifier { get; set; }
+
+        public ProcessType ProcessType => ProcessType.ExternalHost;
 
         public ServiceControllerStatus ServiceStatus { get; set; }
 

@@ -21,7 +21,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         private readonly IRegistryHelper _registryHelper;
 
         public WindowsServiceConfigurationProvider(IAgentSettingsStore agentSettingsStore, Version agentVersion, IAgentPathConfiguration agentConfiguration, IRegistryHelper registryHelper = null) :
-            base(agentVersion, false)
+            base(false)
         {
             _agentSettingsStore = agentSettingsStore;
             _agentConfiguration = agentConfiguration;
@@ -31,7 +31,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             LoadConfigurationData();
         }
 
-        public override void LoadConfigurationData()
+        public override void LoadConfigurationData(int? processId = null)
         {
             // Rebuilds the full list from scratch on each load, ordered by display name.
             _configurations.Clear();

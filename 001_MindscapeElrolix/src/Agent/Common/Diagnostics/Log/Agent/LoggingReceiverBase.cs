@@ -4,7 +4,7 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Toolkit.HighPerformance.Extensions;
+using CommunityToolkit.HighPerformance;
 using Mindscape.Elrolix.APM.Utilities;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 
