@@ -10,7 +10,7 @@ public class SamplingSettings
     public List<SamplingOverride> Overrides {get;set;}
 
     /// <summary>
-    /// Only DefaultSettings is read, and it must be non-null. Any option other than Simple yields
+    /// Only DefaultSettings is read, and it must be non-null. Any option other than Traces yields
     /// thumbprint settings, which reuse SampleBucketSize as the interval amount and SampleOption as
     /// the interval option.
     /// </summary>
@@ -18,7 +18,7 @@ public class SamplingSettings
     {
         ISamplingSettings settings;
 
-        if (DefaultSettings.SampleOption == SamplingOption.Simple)
+        if (DefaultSettings.SampleOption == SamplingOption.Traces)
         {
             settings = new SimpleSamplingSettings()
             {
