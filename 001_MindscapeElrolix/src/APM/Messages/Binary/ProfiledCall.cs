@@ -8,9 +8,25 @@ namespace Mindscape.Elrolix.APM.Messages.Binary;
 /// </summary>
 public abstract class ProfiledCall
 {
+    private int _parentId;
+
     public int Id { get; internal set; }
 
-    public int ParentId { get; set; }
+    public int ParentId
+    {
+        get => _parentId;
+        set
+        {
+            if (_parentId == value)
+            {
+                return;
+            }
+
+            var oldParentId = _parentId;
+            _parentId = value;
+            Owner?.OnCallReparented(this, oldParentId);
+        }
+    }
 
     public long Timestamp { get; set; }
 
@@ -25,4 +41,9 @@ public abstract class ProfiledCall
     public bool Removed { get; internal set; }
 
     public TagCollection Tags { get; set; }
+
+    /// <summary>
+    /// The trace whose indexes hold this call, told when the call changes parent.
+    /// </summary>
+    internal TraceDetails Owner { get; set; }
 }

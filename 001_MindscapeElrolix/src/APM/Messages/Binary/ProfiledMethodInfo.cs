@@ -2,7 +2,12 @@ namespace Mindscape.Elrolix.APM.Messages.Binary;
 
 public class ProfiledMethodInfo
 {
-    public int FunctionId { get; init; }
+    private int _functionId;
+
+    /// <summary>
+    /// The profiler's id of the method; a method info added to a trace without one gets a new id.
+    /// </summary>
+    public int FunctionId { get => _functionId; init => _functionId = value; }
 
     public string ClassName { get; set; }
 
@@ -11,4 +16,6 @@ public class ProfiledMethodInfo
     public string FullName => ClassName + "::" + MethodName;
 
     public MethodCallSource? Source { get; init; }
+
+    internal void SetFunctionId(int functionId) => _functionId = functionId;
 }
