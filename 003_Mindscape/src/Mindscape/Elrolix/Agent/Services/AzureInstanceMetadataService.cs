@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using Mindscape.Elrolix.Agent.Services.MetaData;
 using Mindscape.Elrolix.Agent.Trace;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

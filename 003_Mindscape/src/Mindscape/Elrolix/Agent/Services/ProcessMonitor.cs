@@ -27,7 +27,7 @@ namespace Mindscape.Elrolix.Agent.Services
         private readonly IServerConfigurator _serverConfigurator;
         private readonly ConcurrentDictionary<int, IProcessConfiguration> _processConfigurationByProcessId = new ConcurrentDictionary<int, IProcessConfiguration>();
 
-        public ProcessMonitor(IAgentSettingsStore agentSettingsStore, IServerConfigurator serverConfigurator, ILogger logger, CancellationToken token)
+        public ProcessMonitor(IAgentSettingsStore agentSettingsStore, IServerConfigurator serverConfigurator, ILogger logger, CancellationToken token) : base(agentSettingsStore)
         {
             _agentSettingsStore = agentSettingsStore;
             _logger = logger;

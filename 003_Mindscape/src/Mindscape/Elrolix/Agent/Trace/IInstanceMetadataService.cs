@@ -1,3 +1,5 @@
+using Mindscape.Elrolix.Agent.Services.MetaData;
+
 namespace Mindscape.Elrolix.Agent.Trace;
 
 public interface IInstanceMetadataService
