@@ -18,6 +18,7 @@ using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Compressed;
 using Microsoft.Extensions.Logging;
 using LogLevel = Mindscape.Elrolix.Agent.Common.Logging.LogLevel;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Mindscape.Elrolix.Agent.Trace.PostProcess
 {
@@ -596,9 +597,9 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess
                     watch.Start();
                     try
                     {
-                        // forceProcessing is false; a false return means the bundle lacked the
+                        // Solving is left to the solver loop; a false return means the bundle lacked the
                         // information needed to correlate and is counted as discarded, not failed.
-                        if (_correlationManager.Add(bundle, forceProcessing: false))
+                        if (_correlationManager.Add(bundle, attemptSolving: false))
                         {
                             this.BundlesAccepted++;
                         }

@@ -3,7 +3,7 @@ using Mindscape.Elrolix.Agent.Transformers;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 
-namespace Mindscape.Elrolix.Agent.Transformers.System;
+namespace Mindscape.Elrolix.Agent.Transformers.DotNetSystem;
 
 /// <summary>
 /// Tags framework calls by class; Task.Delay calls also lose their child calls so a timed wait

@@ -1,6 +1,5 @@
 using Mindscape.Elrolix.Agent.Transformers;
 using Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadExit;
-using Mindscape.Elrolix.Agent.Transformers.Extensions;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Binary.Tuples;
 

@@ -101,7 +101,7 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation
 
             if (explainer != null)
             {
-                explainer.Explain(attemptId, CorrelationExplainGroup.Assessment,
+                explainer.Explain(attemptId, CorrelationExplainGroup.SolveStarted,
                     $"Origin: {origin.Key}, Fragments: {fragments.Count}, Entrypoint: {initialEntryFrame}, IgnoredTaskIds: [{string.Join(",", ignoredTaskIds.Select(t => t.ToString()))}]");
             }
 

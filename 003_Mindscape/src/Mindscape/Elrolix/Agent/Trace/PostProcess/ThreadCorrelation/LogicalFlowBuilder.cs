@@ -471,7 +471,7 @@ public static class LogicalFlowBuilder
             return true;
         }
 
-        if (frame.Action == FrameAction.Ignored && _ignoredFramesFilter.Filter(frame, context))
+        if (frame.Action == FrameAction.Ignore && _ignoredFramesFilter.Filter(frame, context))
         {
             return true;
         }

@@ -8,7 +8,7 @@ using Mindscape.Elrolix.Agent.Transformers.AspNetCore.UriBuilders;
 using Mindscape.Elrolix.Agent.Transformers.Cleaners;
 using Mindscape.Elrolix.Agent.Transformers.Database;
 using Mindscape.Elrolix.Agent.Transformers.Services;
-using Mindscape.Elrolix.Agent.Transformers.System;
+using Mindscape.Elrolix.Agent.Transformers.DotNetSystem;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Microsoft.Extensions.Logging;
 using Elrolix.Agent.Core.Transformers.KnownLibraries;
@@ -291,5 +291,10 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.TransformerProviders
     {
       get { return _postProcessingFilters; }
     }
+
+    // No thread correlation transformers or filters run for these bundles.
+    public virtual List<ITraceTransformer>[] ThreadCorrelationTransformers => [];
+
+    public virtual List<IBundleFilter> ThreadCorrelationFilters => [];
   }
 }

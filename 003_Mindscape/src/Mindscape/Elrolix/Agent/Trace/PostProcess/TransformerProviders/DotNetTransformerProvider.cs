@@ -11,13 +11,14 @@ using Mindscape.Elrolix.Agent.Transformers.Database;
 using Mindscape.Elrolix.Agent.Transformers.Fillers;
 using Mindscape.Elrolix.Agent.Transformers.Owin;
 using Mindscape.Elrolix.Agent.Transformers.Services;
-using Mindscape.Elrolix.Agent.Transformers.System;
+using Mindscape.Elrolix.Agent.Transformers.DotNetSystem;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Microsoft.Extensions.Logging;
 using Elrolix.Agent.Core.Transformers.Cleaners;
 using Elrolix.Agent.Core.Transformers.Correlation.ThreadExit;
 using Elrolix.Agent.Core.Transformers.KnownLibraries;
 using Elrolix.Agent.Core.Transformers.Services;
+using HttpDetails = Mindscape.Elrolix.Agent.Transformers.AspNetCore.HttpDetails;
 
 namespace Mindscape.Elrolix.Agent.Trace.PostProcess.TransformerProviders
 {

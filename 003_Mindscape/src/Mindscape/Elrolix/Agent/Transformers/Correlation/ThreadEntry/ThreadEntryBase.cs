@@ -44,7 +44,7 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
       {
         ExecutionContextId = executionContextId,
         CallbackId = callbackId,
-        Trace = context.Trace,
+        Trace = (TraceDetails)context.Trace,
         OwningBundle = context.ProcessingContext.Bundle,
         MethodCall = root
       };
