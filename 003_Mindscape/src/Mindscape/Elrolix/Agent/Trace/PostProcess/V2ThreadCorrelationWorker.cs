@@ -19,6 +19,7 @@ using Mindscape.Elrolix.APM.Messages.Compressed;
 using Microsoft.Extensions.Logging;
 using LogLevel = Mindscape.Elrolix.Agent.Common.Logging.LogLevel;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
+using ActionIdentifiers = Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.Parser.CallTree.ActionIdentifiers;
 
 namespace Mindscape.Elrolix.Agent.Trace.PostProcess
 {
