@@ -15,6 +15,11 @@ namespace Elrolix.Agent.Core.Logging
         }
 
         /// <summary>
+        /// Kept for IAgentLogger; the Microsoft logger's own filters decide what is written.
+        /// </summary>
+        public LogLevel LogLevel { get; set; }
+
+        /// <summary>
         /// Every level is written at Information, with the legacy level shown only as uppercase
         /// text in the message.
         /// </summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Agent;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 
 namespace Elrolix.Agent.Core.Utils;
@@ -18,7 +19,7 @@ public static partial class PayloadHelper
         if (command == null)
         {
             Console.WriteLine(
-                $@"[{DateTimeOffset.UtcNow:HH:mm:ss.fff}][{payload.Length,3}b]: Invalid call, payload was {PrintRawPayload(payload)}");
+                $@"[{DateTimeOffset.UtcNow:HH:mm:ss.fff}][{payload.Length,3}b]: Invalid call, payload was {ReceiverUtils.PrintRawPayload(payload)}");
         }
         else
         {

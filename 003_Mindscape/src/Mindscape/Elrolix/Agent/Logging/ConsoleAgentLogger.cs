@@ -38,8 +38,8 @@ namespace Mindscape.Elrolix.Agent.Logging
 
         public void Log(string message)
         {
-            // Untagged messages are written at any level except Off.
-            if (LogLevel > LogLevel.Off)
+            // Untagged messages are written at any level except Nothing.
+            if (LogLevel > LogLevel.Nothing)
             {
                 // Frame 2 skips WriteInternal and this method, so the caller's type and method
                 // name are shown.
@@ -57,7 +57,7 @@ namespace Mindscape.Elrolix.Agent.Logging
         
         public override void LogException(Exception exception)
         {
-            if (LogLevel >= LogLevel.Normal)
+            if (LogLevel >= LogLevel.Info)
             {
                 WriteInternal(2, exception.ToString());
             }

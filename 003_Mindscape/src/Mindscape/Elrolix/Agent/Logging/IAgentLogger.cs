@@ -7,5 +7,7 @@ namespace Mindscape.Elrolix.Agent.Logging;
 /// </summary>
 public interface IAgentLogger : ILogger
 {
+    LogLevel LogLevel { get; set; }
+
     void Log(string key, LogLevel level, string message);
 }

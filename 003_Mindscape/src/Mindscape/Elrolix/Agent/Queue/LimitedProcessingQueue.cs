@@ -36,12 +36,12 @@ namespace Mindscape.Elrolix.Agent.Queue
             _logger = logger;
         }
 
-        public void Enqueue(byte[] buf)
+        public bool Enqueue(byte[] buf)
         {
             // While draining, new items are discarded silently rather than blocking the receivers.
             if (_waitingForDrain)
             {
-                return;
+                return false;
             }
 
             _innerQueue.Enqueue(buf);
@@ -52,11 +52,13 @@ namespace Mindscape.Elrolix.Agent.Queue
                 _logger.Log("LimitedProcessingQueue", LogLevel.Verbose, $"The limit of messages has been reached: {_limit}. Draining the Processing Queue started");
                 _waitingForDrain = true;
             }
+
+            return true;
         }
 
         public byte[] Dequeue()
         {
-            var item = _innerQueue.Dequeue();
+            var item = _innerQueue.Dequeue().ToArray();
 
             // Drop mode ends only at empty, not on falling under the limit, so the queue refills
             // from zero.
@@ -78,6 +80,11 @@ namespace Mindscape.Elrolix.Agent.Queue
             {
                 return _innerQueue.Count;
             }
+        }
+
+        public System.Threading.Tasks.ValueTask<bool> WaitToReadAsync(System.Threading.CancellationToken token)
+        {
+            return _innerQueue.WaitToReadAsync(token);
         }
     }
 }

@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
 using Mindscape.Elrolix.APM.Messages;
 
 namespace Mindscape.Elrolix.Agent.Queue;
@@ -6,11 +9,17 @@ namespace Mindscape.Elrolix.Agent.Queue;
 /// <inheritdoc cref="ConcurrentQueue{T}"/>
 public class TraceBundleQueue : ConcurrentQueue<TraceBundle>, IProcessingQueue<TraceBundle>
 {
+    /// <summary>
+    /// Holds at most one pending wake-up for WaitToReadAsync; Enqueue posts one after adding.
+    /// </summary>
+    private readonly Channel<bool> _itemAdded = Channel.CreateBounded<bool>(new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropWrite });
+
     /// <inheritdoc/>
     public bool Enqueue(TraceBundle bundle)
     {
         // The queue is unbounded, so every bundle is accepted.
         base.Enqueue(bundle);
+        _itemAdded.Writer.TryWrite(true);
         return true;
     }
 
@@ -20,5 +29,19 @@ public class TraceBundleQueue : ConcurrentQueue<TraceBundle>, IProcessingQueue<T
         // Returns null when the queue is empty.
         TryDequeue(out var payload);
         return payload;
+    }
+
+    /// <summary>
+    /// Completes with true once the queue holds an item; a stale wake-up is consumed and waited past.
+    /// </summary>
+    public async ValueTask<bool> WaitToReadAsync(CancellationToken token)
+    {
+        while (IsEmpty)
+        {
+            await _itemAdded.Reader.WaitToReadAsync(token);
+            _itemAdded.Reader.TryRead(out _);
+        }
+
+        return true;
     }
 }

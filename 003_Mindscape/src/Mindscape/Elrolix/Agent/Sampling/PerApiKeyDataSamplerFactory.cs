@@ -7,6 +7,7 @@ using Mindscape.Elrolix.APM.Messages.Binary;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using Elrolix.Common.Primitive.DateProvider;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using LogLevel = Mindscape.Elrolix.Agent.Common.Logging.LogLevel;
 
 namespace Mindscape.Elrolix.Agent.Sampling;

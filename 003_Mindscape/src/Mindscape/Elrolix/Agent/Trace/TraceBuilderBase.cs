@@ -24,6 +24,7 @@ public abstract class TraceBuilderBase<T> : ITraceBuilder where T : TraceDetails
     private readonly IProcessConfigurationProvider _configurationProvider;
 
     public abstract ITraceDetails[] CurrentTraces { get; }
+    public abstract List<TraceDetails> Threads { get; }
 
     protected abstract void EnsureCurrentTrace(CommandBase command);
 

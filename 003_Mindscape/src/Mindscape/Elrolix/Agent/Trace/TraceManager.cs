@@ -104,6 +104,7 @@ namespace Mindscape.Elrolix.Agent.Trace
         private readonly object _traceBuilderLock = new();
 
         public event EventHandler<int> ProcessEnded;
+        public event EventHandler ProcessStarted;
 
         public TraceManager(
             ILogger logger,
@@ -591,6 +592,9 @@ namespace Mindscape.Elrolix.Agent.Trace
                         {
                             InitializeProcess(call.ProcessId);
                         }
+
+                        // Listeners (e.g. process name mappers) rescan for the new process.
+                        ProcessStarted?.Invoke(this, EventArgs.Empty);
                     }
                     break;
                 case CommandType.THREAD_START:
