@@ -1,7 +1,6 @@
 using System.Threading.Channels;
 
 using Elrolix.Agent.Core.Queue;
-using Elrolix.Agent.Core.Trace.PostProcess.ThreadCorrelation;
 
 using Mindscape.Elrolix.Agent.Queue;
 using Mindscape.Elrolix.Agent.Sampling;

@@ -1,0 +1,140 @@
+using System.Collections.Specialized;
+using System.Text.Json;
+using Elrolix.Agent.Common.ProfilerConfiguration;
+using Elrolix.Agent.Core.Queue;
+using Elrolix.Common.Primitive.DateProvider;
+using Elrolix.Tests.Model;
+using Microsoft.Extensions.Logging.Abstractions;
+using Mindscape.Elrolix.Agent.Common;
+using Mindscape.Elrolix.Agent.Common.Providers;
+using Mindscape.Elrolix.Agent.Model.Binary;
+using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
+using Mindscape.Elrolix.Agent.Services;
+using Mindscape.Elrolix.Agent.Trace;
+using Mindscape.Elrolix.Agent.Trace.PostProcess;
+using Mindscape.Elrolix.APM.Messages;
+using Mindscape.Elrolix.APM.Messages.Binary;
+using Xunit;
+
+namespace Elrolix.Tests.Trace;
+
+public class TraceManagerTests
+{
+    private sealed class RecordingStrategyManager : IPostProcessingStrategyManager
+    {
+        public List<DetailsBundle> Delivered { get; } = new();
+        public void Add(PostProcessingStrategy strategy) { }
+        public bool Deliver(DetailsBundle bundle) { Delivered.Add(bundle); return true; }
+    }
+
+    private sealed class Clock : IDateProvider
+    {
+        public DateTime UtcNow { get; set; } = DateTime.UtcNow;
+    }
+
+    private readonly InboundTraceQueue _queue = new();
+    private readonly RecordingStrategyManager _delivered = new();
+    private readonly Clock _clock = new();
+
+    private TraceManager CreateManager(NameValueCollection? settings = null)
+    {
+        var store = new AgentSettingsStore(new SettingsFileStore(Directory.CreateTempSubdirectory().FullName),
+            new global::Elrolix.Agent.Common.Logging.SimpleFileLogger(NullLogger.Instance));
+        return new TraceManager(NullLogger.Instance, _queue, _delivered, new ProcessConfigurationService(store), _clock,
+            new AgentConfiguration(settings ?? new NameValueCollection()),
+            new ProfiledApplicationMonitor(NullLogger<ProfiledApplicationMonitor>.Instance), CancellationToken.None);
+    }
+
+    private void Feed(TraceManager manager, params byte[][] packets)
+    {
+        foreach (var packet in packets)
+        {
+            _queue.TryEnqueue(packet);
+        }
+        manager.ExecuteOnce();
+    }
+
+    /// <summary>
+    /// The commands of tests/data/sample.commands.hr: process setup (7), then one request on thread 17 (8).
+    /// </summary>
+    private static byte[][] SampleCommands()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "data", "sample.commands.hr")))
+        {
+            dir = dir.Parent!;
+        }
+        return File.ReadLines(Path.Combine(dir.FullName, "data", "sample.commands.hr"))
+            .Where(line => line.StartsWith('┌'))
+            .Select(line => JsonSerializer.Deserialize<int[]>(line[1..])!.Select(b => (byte)b).ToArray())
+            .ToArray();
+    }
+
+    private static void AssertSampleRequest(DetailsBundle bundle)
+    {
+        var trace = Assert.IsType<HttpTraceDetails>(bundle.PrimaryTrace);
+        Assert.Equal(("GET", "/api/orders/42", 200, "sample-api-key"), (trace.Verb, trace.Url, trace.StatusCode, trace.ApiKey));
+        Assert.Equal(ProcessType.DotNetCore, bundle.ProcessType);
+        Assert.Equal(10_000_000L, (long)trace.Frequency);
+        Assert.Equal(new[] { 101, 102 }, trace.Calls.OfType<ProfiledMethodCall>().Select(c => c.FunctionId));
+        Assert.Equal("Shop.Api.Data.OrderRepository::Load", trace.Methods.Single(m => m.FunctionId == 102).FullName);
+        Assert.Contains("FROM Orders", Assert.Single(trace.Queries).CommandText);
+        Assert.True(trace.Finalized);
+    }
+
+    [Fact]
+    public void SingleCommandsBuildOneTraceDeliveredWhenItsRootCallEnds()
+    {
+        var manager = CreateManager();
+        var started = 0;
+        manager.ProcessStarted += (_, _) => started++;
+        var commands = SampleCommands();
+
+        Feed(manager, commands[..^3]);
+        Assert.Empty(_delivered.Delivered);
+        Feed(manager, commands[^3..]);
+
+        AssertSampleRequest(Assert.Single(_delivered.Delivered));
+        Assert.Equal(1, started);
+        Assert.Equal((15, 0L), (manager.CommandsParsed, manager.CommandsRejectedTraceBuilderLimit));
+    }
+
+    [Fact]
+    public void BatchesAreAppliedInCounterOrder()
+    {
+        var manager = CreateManager();
+        var commands = SampleCommands();
+        var setup = CommandParserTests.Batch(4242, 1, commands[..7]);
+        var requestStart = CommandParserTests.Batch(4242, 2, commands[7..11]);
+        var requestEnd = CommandParserTests.Batch(4242, 3, commands[11..]);
+
+        Feed(manager, setup, requestEnd);
+        Assert.Empty(_delivered.Delivered);
+        Feed(manager, requestStart);
+
+        AssertSampleRequest(Assert.Single(_delivered.Delivered));
+    }
+
+    [Fact]
+    public void TracesOverTheCallCountOrDurationLimitAreTerminated()
+    {
+        var manager = CreateManager(new NameValueCollection { ["MaximumTraceCallCount"] = "2", ["MaximumTraceDurationMinutes"] = "10" });
+        byte[] Begin(int thread, int function) => new CommandBytes(CommandType.BEGIN_CALL, 9, thread).I32(function).U64(1).U64(0).U16(0).Bytes();
+        Feed(manager,
+            new CommandBytes(CommandType.PROCESS_TYPE, 9).Str(".NET CORE 8.0.1").Str("DOTNET_CORE").Str("key").Bytes(),
+            Begin(1, 10), Begin(1, 11), Begin(1, 12),
+            Begin(2, 10));
+
+        // A terminated trace is delivered with its open calls closed; the ghost left in its place
+        // (dropped later by GhostFilter) takes the thread's remaining commands.
+        IEnumerable<ITraceDetails> Terminated() => _delivered.Delivered.Select(b => b.PrimaryTrace).Where(t => t is not GhostTraceDetails);
+        manager.TerminateLongRunningTraces();
+        var overCount = Assert.Single(Terminated());
+        Assert.Equal((1, TerminationReason.InvalidRequest, 3, true), (overCount.ThreadId, overCount.TerminationReason, overCount.Calls.Count, overCount.Finalized));
+
+        _clock.UtcNow += TimeSpan.FromMinutes(11);
+        manager.TerminateLongRunningTraces();
+        Assert.Equal(new[] { (1, TerminationReason.InvalidRequest), (2, TerminationReason.OverflowError) },
+            Terminated().Select(t => (t.ThreadId, t.TerminationReason)));
+    }
+}
