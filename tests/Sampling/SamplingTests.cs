@@ -20,18 +20,6 @@ public class SamplingTests
         public DateTime UtcNow { get; set; } = new(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     }
 
-    /// <summary>
-    /// Sampling settings fetched from the API, per key.
-    /// </summary>
-    private sealed class SettingsCache : IApplicationSettingsCache
-    {
-        public Dictionary<string, IProcessConfiguration> Configurations { get; } = new();
-        public event EventHandler<ApplicationSettingsCacheChangedEventArgs> SettingsChanged { add { } remove { } }
-        public IReadOnlyCollection<string> ApiKeys => Configurations.Keys;
-        public IProcessConfiguration GetSamplingConfiguration(string apiKey) => Configurations.GetValueOrDefault(apiKey);
-        public bool Store(string apiKey, AgentApplicationSettings settings, DateTimeOffset updatedAt) => false;
-    }
-
     private sealed class SettingsService : IApplicationSettingsManagementService
     {
         public List<string> Observed { get; } = new();
@@ -47,7 +35,7 @@ public class SamplingTests
     }
 
     private readonly Clock _clock = new();
-    private readonly SettingsCache _cache = new();
+    private readonly ApplicationSettingsCache _cache = new();
     private readonly SettingsService _service = new();
     private readonly PostProcessingQueue _input = new(100);
     private readonly RelayQueue _relay = new(100);
@@ -61,11 +49,17 @@ public class SamplingTests
         _worker = new SamplingWorker(_input, _relay, factory, new NoTags(), NullLogger.Instance);
     }
 
-    private void Configure(string apiKey, DataSamplingMethod method, string settings, params SamplingOverride[] overrides)
+    /// <summary>
+    /// Stores the key's settings as fetched from the API.
+    /// </summary>
+    private void Configure(string apiKey, SamplingOption option, int amount, int bucketSize, params SamplingOverride[] overrides)
     {
-        var configuration = new ProcessConfiguration { ApiKey = apiKey };
-        configuration.SetSamplingSettings(method, settings, overrides.ToList());
-        _cache.Configurations[apiKey] = configuration;
+        var settings = new SamplingSettings
+        {
+            DefaultSettings = new SamplingDefaults { SampleOption = option, SampleAmount = amount, SampleBucketSize = bucketSize },
+            Overrides = overrides.ToList()
+        };
+        Assert.True(_cache.Store(apiKey, new AgentApplicationSettings { Sampling = settings }, DateTimeOffset.UtcNow));
     }
 
     /// <summary>
@@ -89,14 +83,14 @@ public class SamplingTests
     [Fact]
     public async Task SimpleRateKeepsTheFirstOfEachBucketAndOverridesTakePrecedence()
     {
-        Configure("k", DataSamplingMethod.Simple, "{\"SampleAmount\":2,\"SampleBucketSize\":3}",
+        Configure("k", SamplingOption.Traces, 2, 3,
             new SamplingOverride { Type = 0, OverrideData = "{\"Url\":\"/health\",\"SampleAmount\":1,\"SampleBucketSize\":1,\"SampleOption\":2}" });
 
         Assert.Equal(new[] { "/a", "/b", "/a", "/health", "/b" }, await Sample("k", "/a", "/b", "/c", "/a", "/health", "/health", "/b", "/c"));
         Assert.Equal(new[] { "k" }, _service.Observed);
 
         // New settings for the key replace its samplers (and their counts).
-        Configure("k", DataSamplingMethod.Simple, "{\"SampleAmount\":1,\"SampleBucketSize\":2}");
+        Configure("k", SamplingOption.Traces, 1, 2);
         Assert.Equal(new[] { "/a", "/c" }, await Sample("k", "/a", "/b", "/c"));
         Assert.Equal(new[] { "k" }, _service.Observed);
     }
@@ -104,7 +98,7 @@ public class SamplingTests
     [Fact]
     public async Task ThumbprintGivesEachUrlItsOwnAllowancePerInterval()
     {
-        Configure("k", DataSamplingMethod.Thumbprint, "{\"SampleAmount\":2,\"SampleIntervalAmount\":1,\"SampleIntervalOption\":2}");
+        Configure("k", SamplingOption.Minutes, 2, 1);
 
         Assert.Equal(new[] { "/a", "/a", "/b" }, await Sample("k", "/a", "/a", "/a", "/b"));
 
