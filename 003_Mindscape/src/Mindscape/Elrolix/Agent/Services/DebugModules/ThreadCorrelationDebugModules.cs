@@ -312,8 +312,8 @@ namespace Mindscape.Elrolix.Agent.Services.DebugModules
                     var explainer = new CorrelationExplainer();
                     // Only fragments from the origin's process are offered to the solver.
                     // Fragments from other processes are never candidates for this flow.
-                    var result = context.AsyncCorrelationManager.Solver.Solve(parent: flow.Origin, 
-                        fragments: context.AsyncCorrelationManager.GetFragmentsSnapshot().Where(f => f.ProcessId == flow.Origin.ProcessId).ToList(), explainationFeed: explainer);
+                    var result = context.AsyncCorrelationManager.Solver.Solve(origin: flow.Origin, 
+                        branches: context.AsyncCorrelationManager.GetFragmentsSnapshot().Where(f => f.ProcessId == flow.Origin.ProcessId).ToList(), explainer: explainer);
 
                     // The solver result is either a failure, which carries the stack, the partial
                     // flow and an attempt id for the explainer, or it is treated as a success. Any
