@@ -96,7 +96,7 @@ public class TraceManagerTests
 
         AssertSampleRequest(Assert.Single(_delivered.Delivered));
         Assert.Equal(1, started);
-        Assert.Equal((15, 0L), (manager.CommandsParsed, manager.CommandsRejectedTraceBuilderLimit));
+        Assert.Equal(15, manager.CommandsParsed);
     }
 
     [Fact]
