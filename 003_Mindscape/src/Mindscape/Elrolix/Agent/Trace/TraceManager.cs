@@ -1360,6 +1360,7 @@ namespace Mindscape.Elrolix.Agent.Trace
 
             foreach (var detail in details)
             {
+                Interlocked.Increment(ref _tracesProcessed);
                 _postProcessingManager.Deliver(detail);
             }
         }
