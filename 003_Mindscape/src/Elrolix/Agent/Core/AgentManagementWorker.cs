@@ -37,7 +37,8 @@ public sealed class AgentManagementWorker(
 
         return Task.WhenAll(
             Run("API message processor", RunApiMessageProcessor, stoppingToken),
-            Run("Application settings refresh", RunApplicationSettingsRefresh, stoppingToken),
+            // AgentHost fetches the settings once at its start; this refreshes them every poll interval.
+            Run("Application settings refresh", token => applicationSettingsManagementService.RunAsync(configuration.PollForMessagesInterval, token), stoppingToken),
             Run("Debug data transmission", debugDataTransmitter.RunAsync, stoppingToken),
             Run("Debug service", RunDebugService, stoppingToken));
     }
@@ -59,15 +60,6 @@ public sealed class AgentManagementWorker(
         {
             logger.LogError(ex, "{ManagementLoop} stopped with an error", name);
         }
-    }
-
-    /// <summary>
-    /// Settings are fetched at once for the keys known now, then once every poll interval.
-    /// </summary>
-    private async Task RunApplicationSettingsRefresh(CancellationToken token)
-    {
-        await applicationSettingsManagementService.UpdateAll(token);
-        await applicationSettingsManagementService.RunAsync(configuration.PollForMessagesInterval, token);
     }
 
     private async Task RunApiMessageProcessor(CancellationToken token)
