@@ -56,8 +56,8 @@ namespace Mindscape.Elrolix.Agent.Common
         public int MaximumInternalQueueLength { get; protected set; }
         public int MaximumProcessingQueueLength { get; protected set; }
 
-        public string AWSMetadataHost => "169.254.169.254";
-        public string AzureMetadataHost => "169.254.169.254";
+        public string AWSMetadataHost { get; protected set; } = "169.254.169.254";
+        public string AzureMetadataHost { get; protected set; } = "169.254.169.254";
         public bool WriteSourceFiles { get; protected set; }
         public bool DiscardTerminatedTraces { get; protected set; }
         public bool LiveBlacklistingEnabled { get; protected set; }
@@ -78,6 +78,8 @@ namespace Mindscape.Elrolix.Agent.Common
             ElrolixClientApiKey = elrolixClientApiKey ?? "CLIENT_API_KEY_PLACEHOLDER";
             ApiEndpoint = appSettings["ApiEndpoint"] ?? "https://api2.elrolix.com";
             DebugEndpoint = appSettings["DebugEndpoint"] ?? "http://127.0.0.1:2788/";
+            AWSMetadataHost = appSettings["AWSMetadataHost"] ?? AWSMetadataHost;
+            AzureMetadataHost = appSettings["AzureMetadataHost"] ?? AzureMetadataHost;
             DefaultApiKey = appSettings["DefaultApiKey"]?.Trim();
             TraceFolder = appSettings["TraceFolder"];
             LocalInboundTraceFolder = appSettings["LocalInboundTraceFolder"];

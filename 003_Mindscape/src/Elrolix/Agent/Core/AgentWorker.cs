@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Mindscape.Elrolix.Agent.Common;
@@ -13,43 +14,47 @@ namespace Elrolix.Agent.Core
 
         protected readonly ILogger<AgentWorker> Logger;
         protected readonly IAgentConfiguration AgentConfiguration;
+        protected readonly IServiceProvider Services;
 
-        public AgentWorker(ILogger<AgentWorker> logger, IAgentConfiguration agentConfiguration)
+        public AgentWorker(ILogger<AgentWorker> logger, IAgentConfiguration agentConfiguration, IServiceProvider services)
         {
             Logger = logger;
             AgentConfiguration = agentConfiguration;
+            Services = services;
         }
 
         /// <summary>
-        /// Start is expected to return; the agent then runs on its own threads and this task
-        /// completes at once.
+        /// The task is the agent's run: it ends when the stopping token is cancelled, or faults
+        /// when a pipeline stage fails.
         /// </summary>
         protected override Task ExecuteAsync(CancellationToken stoppingToken)
         {
             _agentHost = BuildAgentHost(stoppingToken);
-            _agentHost.Start();
-
-            return Task.CompletedTask;
+            return _agentHost.Start(stoppingToken);
         }
 
         protected virtual AgentHost BuildAgentHost(CancellationToken stoppingToken)
         {
             var logger = GetLogger(AgentConfiguration, Logger);
-            var host = new AgentHost(logger, AgentConfiguration, stoppingToken);
+            // The host's other services come from the container.
+            var host = ActivatorUtilities.CreateInstance<AgentHost>(Services, logger);
 
             return host;
         }
 
+        /// <summary>
+        /// The base call cancels the stopping token, which ends the agent's workers, and waits for
+        /// the run to end.
+        /// </summary>
         public override Task StopAsync(CancellationToken cancellationToken)
         {
-            // If StopAsync runs before ExecuteAsync has built the host, _agentHost is still null
-            // here.
-            _agentHost.Stop();
+            // The host is still null if StopAsync runs before ExecuteAsync has built it.
+            _agentHost?.Stop();
 
-            return Task.CompletedTask;
+            return base.StopAsync(cancellationToken);
         }
 
-        protected static IAgentLogger GetLogger(IAgentConfiguration configuration, ILogger<AgentWorker> logger)
+        protected internal static IAgentLogger GetLogger(IAgentConfiguration configuration, ILogger<AgentWorker> logger)
         {
             // An API key is passed only when error reporting is enabled; null leaves reporting
             // off.

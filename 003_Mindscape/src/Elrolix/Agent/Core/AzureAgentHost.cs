@@ -25,6 +25,8 @@ namespace Elrolix.Agent.Core
 {
     public class AzureAgentHost : AgentHost
     {
+        private readonly ILogger _logger;
+
         public AzureAgentHost(
             ILogger<AzureAgentHost> logger,
             IAgentLogger agentLogger,
@@ -35,11 +37,13 @@ namespace Elrolix.Agent.Core
             RelayQueue relayQueue,
             IAsyncCorrelationManager asyncCorrelationManager,
             ProfiledApplicationMonitor profiledApplicationMonitor,
-            ElrolixApiClient elrolixApiClient)
+            ElrolixApiClient elrolixApiClient,
+            IServiceProvider services)
             : base(
             logger, agentLogger, inboundTraceQueue, configuration, localProcessNameResolver, agentStatistics,
-            relayQueue, asyncCorrelationManager, profiledApplicationMonitor, elrolixApiClient)
+            relayQueue, asyncCorrelationManager, profiledApplicationMonitor, elrolixApiClient, services)
         {
+            _logger = logger;
             // Each variable is read once here at construction, so values changed later in the
             // process are not picked up.
             AddCustomDataFromEnvironment("WEBSITE_SITE_NAME");
@@ -52,17 +56,9 @@ namespace Elrolix.Agent.Core
             AddCustomDataFromEnvironment("SITE_BITNESS");
         }
 
-        protected override AgentSettingsStore CreateAgentSettingsStore(ISettingsFileStore settingsFileStore)
-        {
-            // The logger is cast to the legacy logging interface, so the injected agent logger
-            // must also implement it or this throws InvalidCastException.
-            var settings = new AgentSettingsStore(settingsFileStore, (Mindscape.Elrolix.Agent.Common.Logging.ILogger)AgentLogger, "agent-configuration.json");
-            return settings;
-        }
-
         protected override void StartAgentRegistration(CancellationToken token)
         {
-            var registrationService = new AzureRegistrationService(ServerConfigurator, AgentSettingsStore, AgentLogger);
+            var registrationService = new AzureRegistrationService(AgentSettingsStore, _logger);
             registrationService.Register();
         }
 
@@ -74,10 +70,9 @@ namespace Elrolix.Agent.Core
         {
         }
 
-        protected override IProcessConfigurationProvider CreateProcessConfigurationProvider(CancellationToken cancellationToken,
-            IEnumerable<ITypeAwareProcessConfigurationMapper> processConfigurationMappers)
+        protected override IProcessConfigurationProvider CreateProcessConfigurationProvider()
         {
-            var processConfiguration = new AzureProcessConfiguration(AgentSettingsStore, LocalProcessNameResolver);
+            var processConfiguration = new AzureProcessConfiguration(AgentSettingsStore);
             return processConfiguration;
         }
 
@@ -122,11 +117,11 @@ namespace Elrolix.Agent.Core
             }
         }
 
-        protected override TraceTagger GetTraceTagger(IDateProvider dateProvider, IProcessConfigurationProvider processConfigurationProvider)
+        protected override ITraceTagger GetTraceTagger(IDateProvider dateProvider, IProcessConfigurationProvider processConfigurationProvider)
         {
             AgentLogger.LogDebug("Setting up tags from environment variables and system info");
             // The third argument is 30 * 60 = 1800, which reads as seconds, i.e. 30 minutes.
-            var traceTagger = new TraceTagger(dateProvider, AgentLogger, 30 * 60);
+            var traceTagger = new TraceTagger(dateProvider, _logger, 30 * 60);
             var appServiceMetadata = new AzureAppServiceMetadataService();
             // System tags are added before the App Service metadata tags, and any precedence
             // between sources follows this order.

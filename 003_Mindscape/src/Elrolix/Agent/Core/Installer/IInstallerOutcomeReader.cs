@@ -1,10 +1,10 @@
 namespace Elrolix.Agent.Core.Installer
 {
     /// <summary>
-    /// Reads the summary of the latest installer outcome.
+    /// Reads the summary of the latest installer outcome; null when no installer has recorded one.
     /// </summary>
     public interface IInstallerOutcomeReader
     {
-        InstallerOutcomeSummary ReadCurrent();
+        InstallerOutcomeSummary? ReadCurrent();
     }
 }

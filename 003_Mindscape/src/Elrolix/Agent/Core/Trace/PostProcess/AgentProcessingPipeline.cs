@@ -102,9 +102,16 @@ public sealed class AgentProcessingPipeline
 
     public Task RunAsync(CancellationToken cancellationToken)
     {
-        // Capacity is one stage per post-processing and thread-detection worker plus three fixed
-        // stages: thread correlation, V2 correlation and the trace manager.
-        List<AgentProcessingStage> stages = new(this.PostProcessingWorkers.Count + this.ThreadDetectionWorkers.Count + 3);
+        // Capacity is one stage per post-processing and thread-detection worker plus five fixed
+        // stages: live blacklisting, sampling, thread correlation, V2 correlation and the trace
+        // manager.
+        List<AgentProcessingStage> stages = new(this.PostProcessingWorkers.Count + this.ThreadDetectionWorkers.Count + 5);
+
+        this.logger.LogInformation("Starting Live Blacklisting Worker thread");
+        stages.Add(new AgentProcessingStage("Live Blacklisting Worker", this.LiveBlacklistWorker.Execute));
+
+        this.logger.LogInformation("Starting Sampling Worker thread");
+        stages.Add(new AgentProcessingStage("Sampling Worker", this.SamplingWorker.Execute));
 
         this.logger.LogInformation("Starting {WorkerCount} Post Processing Worker(s)", this.PostProcessingWorkers.Count);
         for (int index = 0; index < this.PostProcessingWorkers.Count; index++)
