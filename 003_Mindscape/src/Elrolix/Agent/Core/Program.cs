@@ -69,7 +69,7 @@ public static class Program
 
         // The API client's paths are relative to ApiEndpoint.
         services.AddHttpClient<ElrolixApiClient>((sp, client) => client.BaseAddress = new Uri(Config(sp).ApiEndpoint));
-        services.AddSingleton<IApiRequestHandler, ElrolixApiRequestHandler>();
+        services.AddSingleton<Services.IApiRequestHandler, ElrolixApiRequestHandler>();
         services.AddSingleton<IAgentManagementService, AgentManagementService>();
         services.AddSingleton<IApplicationSettingsCache, ApplicationSettingsCache>();
         services.AddSingleton<IApplicationSettingsManagementService, ApplicationSettingsManagementService>();
