@@ -45,6 +45,7 @@ public static class Program
         var services = builder.Services;
         static IAgentConfiguration Config(IServiceProvider sp) => sp.GetRequiredService<IAgentConfiguration>();
 
+        services.AddSingleton<IAgentPathConfiguration>(sp => Config(sp));
         services.AddOptions<KestrelServerOptions>().Configure<IAgentConfiguration>((kestrel, configuration) =>
             kestrel.Listen(IPAddress.Loopback, configuration.AgentManagementListeningPort));
 

@@ -7,7 +7,7 @@ namespace Elrolix.Agent.Core.Installer;
 /// Reads the installer's outcome summary, a JSON InstallerOutcomeSummary kept beside the agent's
 /// settings (installer-outcome.json in SettingsDirectoryPath). The file is read on every call.
 /// </summary>
-public sealed class InstallerOutcomeReader(IAgentConfiguration configuration) : IInstallerOutcomeReader
+public sealed class InstallerOutcomeReader(IAgentPathConfiguration configuration) : IInstallerOutcomeReader
 {
     public const string OutcomeFileName = "installer-outcome.json";
 

@@ -111,7 +111,7 @@ public class PostProcessingStrategyManager : IPostProcessingStrategyManager
 
         // Checked even after a filter rejection, so one bundle can count as both filtered and
         // terminated.
-        if (bundle.PrimaryTrace.TerminationReason != TerminationReason.Unknown && _discardTerminatedTraces)
+        if (bundle.PrimaryTrace.TerminationReason != TerminationReason.NotTerminated && _discardTerminatedTraces)
         {
             _tracesDiscardedAsTerminated += 1;
             valid = false;

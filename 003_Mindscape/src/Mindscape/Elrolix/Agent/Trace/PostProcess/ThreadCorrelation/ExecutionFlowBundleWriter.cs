@@ -83,6 +83,11 @@ public class ExecutionFlowBundleWriter : IExecutionFlowBundleWriter
                 RuntimeDetails = flow.Origin.Trace.RuntimeDetails,
                 OperationId = flow.Origin.OperationId,
                 OperationIdConflict = flow.Origin.OperationIdConflict,
+                // The request the profiler reported for the origin thread is kept; the transformers
+                // may refine it from the request's frames.
+                Url = (flow.Origin.Trace as HttpTraceDetails)?.Url,
+                Verb = (flow.Origin.Trace as HttpTraceDetails)?.Verb,
+                StatusCode = (flow.Origin.Trace as HttpTraceDetails)?.StatusCode ?? 0,
             };
         }
         else

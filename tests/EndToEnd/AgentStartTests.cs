@@ -1,0 +1,119 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Elrolix.Agent.Core;
+using Mindscape.Elrolix.APM.Messages.Compressed;
+using Xunit;
+
+namespace Elrolix.Tests.EndToEnd;
+
+public class AgentStartTests
+{
+    [Fact]
+    public async Task CommandsDroppedInTheInboundFolderReachTheApiAsATraceBundle()
+    {
+        var dir = Directory.CreateTempSubdirectory("elrolix-agent-").FullName;
+        var inbound = Directory.CreateDirectory(Path.Combine(dir, "inbound")).FullName;
+        int apiPort = FreePort(), managementPort = FreePort();
+        using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{apiPort}/" } };
+        api.Start();
+        var bulk = ServeUntilTracesArrive(api);
+        var settings = new Dictionary<string, string>
+        {
+            ["ApiEndpoint"] = $"http://127.0.0.1:{apiPort}",
+            ["AzureMetadataHost"] = $"127.0.0.1:{apiPort}",
+            ["AWSMetadataHost"] = $"127.0.0.1:{apiPort}",
+            ["AgentManagementListeningPort"] = managementPort.ToString(),
+            ["TraceUdpMulticastAddress"] = "127.0.0.1",
+            ["TraceUdpListeningPort"] = FreePort().ToString(),
+            ["TraceTcpListeningPort"] = FreePort().ToString(),
+            ["LocalInboundTraceFolder"] = inbound,
+            ["SettingsDirectoryPath"] = Path.Combine(dir, "settings"),
+            ["LogDirectoryPath"] = Path.Combine(dir, "logs"),
+            ["BlacklistDirectoryPath"] = Path.Combine(dir, "blacklist"),
+            ["ProfilerCommandStreamFilePath"] = Path.Combine(dir, "stream"),
+            ["LogErrorsToElrolix"] = "false",
+        };
+        foreach (var (name, value) in settings)
+        {
+            Environment.SetEnvironmentVariable("Elrolix_" + name, value);
+        }
+
+        var app = Program.CreateApp([]);
+        await app.StartAsync();
+        try
+        {
+            File.Copy(SampleCommands(), Path.Combine(inbound, "sample.commands.hr"));
+
+            var bundle = Assert.Single(TraceCompressionHelpers.Decompress(await bulk.WaitAsync(TimeSpan.FromSeconds(30))));
+            Assert.Equal("sample-api-key", bundle.ApiKey);
+            Assert.Equal(4242, bundle.ProcessId);
+            Assert.Contains(bundle.PrimaryTrace.Methods, m => m.MethodName == "GetOrder");
+
+            using var http = new HttpClient();
+            var status = await http.GetStringAsync($"http://127.0.0.1:{managementPort}/status");
+            var agentId = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "settings", "agent-configuration.json"))).RootElement.GetProperty("AgentId").GetGuid();
+            Assert.Equal(agentId, JsonDocument.Parse(status).RootElement.GetProperty("agentId").GetGuid());
+        }
+        finally
+        {
+            await app.StopAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            foreach (var name in settings.Keys)
+            {
+                Environment.SetEnvironmentVariable("Elrolix_" + name, null);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Answers every request as the API would (an empty list or settings object) and returns the
+    /// body of the first POST /traces/bulk.
+    /// </summary>
+    private static async Task<byte[]> ServeUntilTracesArrive(HttpListener api)
+    {
+        while (true)
+        {
+            var context = await api.GetContextAsync();
+            using var body = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(body);
+            var path = context.Request.Url!.AbsolutePath;
+            var answer = path switch
+            {
+                "/agent/messages" => "[]",
+                "/agent/settings" => """{"ApplicationSettings":{},"CustomSettings":null}""",
+                _ => null
+            };
+            context.Response.StatusCode = answer != null || path == "/traces/bulk" ? 200 : 404;
+            if (answer != null)
+            {
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(answer));
+            }
+            context.Response.Close();
+            if (path == "/traces/bulk")
+            {
+                return body.ToArray();
+            }
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string SampleCommands()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "data", "sample.commands.hr")))
+        {
+            dir = dir.Parent!;
+        }
+
+        return Path.Combine(dir.FullName, "data", "sample.commands.hr");
+    }
+}
