@@ -17,7 +17,10 @@ public class AgentStartTests
         int apiPort = FreePort(), managementPort = FreePort();
         using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{apiPort}/" } };
         api.Start();
-        var bulk = ServeUntilTracesArrive(api);
+        var bulk = new TaskCompletionSource<byte[]>();
+        _ = Serve(api, bulk);
+        // Every address is on this machine: the API and metadata hosts are the listener above, and
+        // every receiver listens on a free loopback port.
         var settings = new Dictionary<string, string>
         {
             ["ApiEndpoint"] = $"http://127.0.0.1:{apiPort}",
@@ -45,7 +48,7 @@ public class AgentStartTests
         {
             File.Copy(SampleCommands(), Path.Combine(inbound, "sample.commands.hr"));
 
-            var bundle = Assert.Single(TraceCompressionHelpers.Decompress(await bulk.WaitAsync(TimeSpan.FromSeconds(30))));
+            var bundle = Assert.Single(TraceCompressionHelpers.Decompress(await bulk.Task.WaitAsync(TimeSpan.FromSeconds(30))));
             Assert.Equal("sample-api-key", bundle.ApiKey);
             Assert.Equal(4242, bundle.ProcessId);
             Assert.Contains(bundle.PrimaryTrace.Methods, m => m.MethodName == "GetOrder");
@@ -66,12 +69,12 @@ public class AgentStartTests
     }
 
     /// <summary>
-    /// Answers every request as the API would (an empty list or settings object) and returns the
-    /// body of the first POST /traces/bulk.
+    /// Answers as the API would (an empty message list or settings object) until the listener
+    /// closes; the first POST /traces/bulk body completes bulk.
     /// </summary>
-    private static async Task<byte[]> ServeUntilTracesArrive(HttpListener api)
+    private static async Task Serve(HttpListener api, TaskCompletionSource<byte[]> bulk)
     {
-        while (true)
+        while (api.IsListening)
         {
             var context = await api.GetContextAsync();
             using var body = new MemoryStream();
@@ -92,7 +95,7 @@ public class AgentStartTests
             context.Response.Close();
             if (path == "/traces/bulk")
             {
-                return body.ToArray();
+                bulk.TrySetResult(body.ToArray());
             }
         }
     }
