@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Mindscape.Elrolix.Agent.Common.Logging;
 using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;
 using Mindscape.Elrolix.Agent.Common.Providers;
+using Mindscape.Elrolix.Agent.Common.Utilities;
 using Mindscape.Elrolix.APM.Messages.Binary;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration;
@@ -9,20 +10,58 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration;
 public class ServerConfigurator : IServerConfigurator
 {
     /// <summary>
-    /// Only DotNetCore is ever registered; every other ProcessType is absent from this map.
+    /// DotNetCore always, IIS when this host has IIS, Windows for Windows services; any other
+    /// ProcessType is absent from this map.
     /// </summary>
     private readonly Dictionary<ProcessType, IConfigurationProvider> _providers = new Dictionary<ProcessType, IConfigurationProvider>();
     public IAgentSettingsStore AgentSettingsStore { get; }
 
     /// <summary>
-    /// The logger is used once; the path configuration and isAzure are not used by this
-    /// constructor.
+    /// Registers the providers that fit the host: on Azure the App Service IIS provider; elsewhere
+    /// the one for the installed IIS version, and on Windows the Windows service provider.
     /// </summary>
     public ServerConfigurator(ILogger logger, IAgentSettingsStore agentSettingsStore, IAgentPathConfiguration agentConfiguration, bool isAzure = false)
     {
         logger.LogDebug("Registering DotNetCoreConfigurationProvider provider.");
         _providers.Add(ProcessType.DotNetCore,
             new DotNetCoreConfigurationProvider(agentSettingsStore));
+
+        var agentVersion = typeof(ServerConfigurator).Assembly.GetName().Version;
+        var iisVersion = isAzure ? null : GetIISVersion();
+        IConfigurationProvider iisProvider = isAzure ? new AzureIISConfigurationProvider(logger, agentSettingsStore, agentVersion)
+            : iisVersion == null || iisVersion.Major < 7 ? null
+            : iisVersion.Major >= 10 ? new IISTenConfigurationProvider(logger, agentSettingsStore, agentConfiguration)
+            : iisVersion >= new Version(7, 5) ? new IISSevenFiveConfigurationProvider(logger, agentSettingsStore, agentConfiguration, agentVersion)
+            : new IISSevenConfigurationProvider(logger, agentSettingsStore, agentConfiguration, agentVersion);
+        if (iisProvider != null)
+        {
+            logger.LogDebug($"Registering {iisProvider.GetType().Name} provider.");
+            _providers.Add(ProcessType.IIS, iisProvider);
+        }
+
+        if (OperatingSystem.IsWindows() && !isAzure)
+        {
+            logger.LogDebug("Registering WindowsServiceConfigurationProvider provider.");
+            _providers.Add(ProcessType.Windows, new WindowsServiceConfigurationProvider(agentSettingsStore, agentVersion, agentConfiguration));
+        }
+    }
+
+    /// <summary>
+    /// On Windows the installed IIS version is in the registry (InetStp). Elsewhere there is no IIS
+    /// but the applicationHost.config named by APP_POOL_CONFIG, which the IIS 10 provider edits.
+    /// Null when there is no IIS.
+    /// </summary>
+    private static Version GetIISVersion()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return File.Exists(Environment.GetEnvironmentVariable("APP_POOL_CONFIG")) ? new Version(10, 0) : null;
+        }
+
+        var registryHelper = new RegistryHelper();
+        return registryHelper.GetRegistryValue(@"SOFTWARE\Microsoft\InetStp", "MajorVersion") is int major
+            ? new Version(major, registryHelper.GetRegistryValue(@"SOFTWARE\Microsoft\InetStp", "MinorVersion") as int? ?? 0)
+            : null;
     }
 
     public bool CanProfile(ProcessType processType)

@@ -120,9 +120,7 @@ public sealed class DotNetCoreConfigurationProvider : ConfigurationProviderBase
                 continue;
             }
 
-            // The process name itself must also pass IsDotNetCoreModule, so a process with a
-            // matching module but a non-matching name is still skipped.
-            if (runtimeName == null || !ProcessHelpers.IsDotNetCoreModule(runtimeName))
+            if (runtimeName == null)
             {
                 continue;
             }

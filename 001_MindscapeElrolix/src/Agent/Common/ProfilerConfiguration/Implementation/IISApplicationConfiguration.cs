@@ -89,6 +89,11 @@ public class IISApplicationConfiguration : IProfilerConfiguration
             //we don't care if the identity isn't mapped because we only use it to check config file permissions.
             //We still want to know who is running the process, though!
         }
+        catch (PlatformNotSupportedException)
+        {
+            // Windows accounts have no SID off Windows (the IIS stand-in's applicationHost.config);
+            // the identity's name is still recorded.
+        }
 
         IsEnabled = false;
         IsSuspended = false;
