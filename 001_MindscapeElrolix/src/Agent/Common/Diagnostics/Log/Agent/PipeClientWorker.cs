@@ -29,6 +29,10 @@ public class PipeClientWorker : LoggingReceiverBase, IDisposable
 
         InitializeRecording();
 
+        // As for UDP and files, the queue drain that decodes and prints the commands runs without a
+        // dump file and is not awaited.
+        _ = ProcessQueue(string.Empty, token);
+
         while (_running)
         {
             if (!_pipe.IsConnected)

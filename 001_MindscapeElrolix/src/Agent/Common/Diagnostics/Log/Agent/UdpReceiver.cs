@@ -48,11 +48,17 @@ public class UdpReceiver : LoggingReceiverBase, ILoggingTraceReceiver
                 // The endpoint is overwritten with each sender's address, which is not used
                 // further.
                 var received = _client.Receive(ref listenAddress);
+                // Close during Dispose can also end the blocking Receive with an empty datagram
+                // (as on Linux), which is not a payload.
+                if (!_running)
+                {
+                    break;
+                }
                 HandlePayload(received, token);
             }
             catch (SocketException)
             {
-                // Close during Dispose makes the blocking Receive throw. That exception is
+                // Close during Dispose can make the blocking Receive throw. That exception is
                 // swallowed only once _running has been cleared.
                 if (_running)
                 {

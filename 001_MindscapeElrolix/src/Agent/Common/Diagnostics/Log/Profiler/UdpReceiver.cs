@@ -47,6 +47,11 @@ public class UdpReceiver : IDisposable
             try
             {
                 var received = _client.Receive(ref listenAddress);
+                // Close during Dispose can also end Receive with an empty datagram (as on Linux).
+                if (!_running)
+                {
+                    break;
+                }
                 var message = Encoding.UTF8.GetString(received).TrimEnd('\0', '\r', '\n');
                 _outputLogger.WriteLine("[{0}] {1}: {2}", DateTime.Now.ToString("HH:mm:ss.fff"), listenAddress, message);
             }
