@@ -1,3 +1,5 @@
+using Elrolix.Common.Primitive.DateProvider;
+
 namespace Mindscape.Elrolix.Common.Interfaces.Utilities
 {
     /// <summary>
