@@ -5,6 +5,7 @@ using Elrolix.Agent.Core.Installer;
 using Elrolix.Agent.Core.Queue;
 using Elrolix.Agent.Core.Receivers;
 using Elrolix.Agent.Core.Services;
+using Elrolix.Agent.Core.Services.ApplicationManagement;
 using Elrolix.Agent.Core.Services.Configuration.LocalProcess;
 using Elrolix.Agent.Core.Services.Messaging;
 using Elrolix.Agent.Core.Services.Runtime;
@@ -18,6 +19,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Common.Configuration;
+using Mindscape.Elrolix.Agent.Common.Management;
 using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration;
 using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.Agent.Logging;
@@ -59,6 +61,10 @@ public static class Program
         services.AddSingleton(sp => new ServerConfigurator(sp.GetRequiredService<IAgentLogger>(), sp.GetRequiredService<IAgentSettingsStore>(), Config(sp), AzureConfigurationHelper.InAzure));
         services.AddSingleton<IServerConfigurator>(sp => sp.GetRequiredService<ServerConfigurator>());
         services.AddSingleton<IInstallerOutcomeReader, InstallerOutcomeReader>();
+        services.AddSingleton<ILocalManagementAuthorization>(sp => new LocalManagementAuthorization(Config(sp)));
+        services.AddSingleton<IApplicationRuntimeInspector, ApplicationRuntimeInspector>();
+        services.AddSingleton<IApplicationManagementTargetResolver, ApplicationManagementTargetResolver>();
+        services.AddSingleton<IApplicationManagementService, ApplicationManagementService>();
 
         services.AddSingleton(sp => new InboundTraceQueue(Config(sp).MaximumProcessingQueueLength));
         services.AddSingleton(sp => new RelayQueue(Config(sp).MaximumInternalQueueLength));
@@ -97,6 +103,9 @@ public static class Program
 
         var app = builder.Build();
         app.RegisterStatusEndpoints();
+        app.RegisterAppEndpoints();
+        // Writes the management token into the settings folder on the first start.
+        app.Services.GetRequiredService<ILocalManagementAuthorization>();
         return app;
     }
 }
