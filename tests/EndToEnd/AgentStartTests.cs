@@ -14,7 +14,7 @@ public class AgentStartTests
     {
         var dir = Directory.CreateTempSubdirectory("elrolix-agent-").FullName;
         var inbound = Directory.CreateDirectory(Path.Combine(dir, "inbound")).FullName;
-        int apiPort = FreePort(), managementPort = FreePort();
+        int apiPort = FreePort(), managementPort = FreePort(), debugPort = FreePort();
         using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{apiPort}/" } };
         api.Start();
         var bulk = new TaskCompletionSource<byte[]>();
@@ -27,6 +27,7 @@ public class AgentStartTests
             ["AzureMetadataHost"] = $"127.0.0.1:{apiPort}",
             ["AWSMetadataHost"] = $"127.0.0.1:{apiPort}",
             ["AgentManagementListeningPort"] = managementPort.ToString(),
+            ["DebugEndpoint"] = $"http://127.0.0.1:{debugPort}/",
             ["TraceUdpMulticastAddress"] = "127.0.0.1",
             ["TraceUdpListeningPort"] = FreePort().ToString(),
             ["TraceTcpListeningPort"] = FreePort().ToString(),
@@ -52,11 +53,17 @@ public class AgentStartTests
             Assert.Equal("sample-api-key", bundle.ApiKey);
             Assert.Equal(4242, bundle.ProcessId);
             Assert.Contains(bundle.PrimaryTrace.Methods, m => m.MethodName == "GetOrder");
+            // Tagged in the sampling stage from the system and the metadata the API host answered.
+            Assert.Contains("MachineName:" + Environment.MachineName, bundle.PrimaryTrace.Tags.TagSet);
+            Assert.Contains("InstanceName:test-vm", bundle.PrimaryTrace.Tags.TagSet);
 
             using var http = new HttpClient();
             var status = await http.GetStringAsync($"http://127.0.0.1:{managementPort}/status");
             var agentId = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "settings", "agent-configuration.json"))).RootElement.GetProperty("AgentId").GetGuid();
             Assert.Equal(agentId, JsonDocument.Parse(status).RootElement.GetProperty("agentId").GetGuid());
+            // The debug service answers from the running agent.
+            var stats = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{debugPort}/stats")).RootElement;
+            Assert.Equal(1, stats.GetProperty("TraceStatistics").GetProperty("TotalProcessed").GetInt64());
         }
         finally
         {
@@ -84,6 +91,7 @@ public class AgentStartTests
             {
                 "/agent/messages" => "[]",
                 "/agent/settings" => """{"ApplicationSettings":{},"CustomSettings":null}""",
+                "/metadata/instance" => """{"compute":{"name":"test-vm"}}""",
                 _ => null
             };
             context.Response.StatusCode = answer != null || path == "/traces/bulk" ? 200 : 404;

@@ -140,9 +140,9 @@ public class AgentHost
         _agentManagementService = Services.GetRequiredService<IAgentManagementService>();
         _applicationSettingsManagementService = Services.GetRequiredService<IApplicationSettingsManagementService>();
     
-        // A do-nothing transmitter stays in place until the DebugDataEnable custom setting is
-        // seen.
-        _debugDataTransmitter = new NullDebugDataTransmitter();
+        // The transmitter takes no package until the DebugDataEnable custom setting enables it;
+        // AgentManagementWorker runs its delivery.
+        _debugDataTransmitter = Services.GetRequiredService<DebugDataTransmitter>();
 
         StartAgentRegistration(cancellationToken);
 
@@ -191,15 +191,13 @@ public class AgentHost
             DebugDataTransmitter = _debugDataTransmitter
         };
 
-        var apiMessageProcessor = new ApiMessageProcessor(messageProcessorContext, Services.GetRequiredService<ILogger<ApiMessageProcessor>>());
-
         var pipelineRun = _pipeline.RunAsync(cancellationToken);
 
         AgentLogger.Log("Starting Relay Worker thread");
         _ = new RelayWorker(_relayQueue, _elrolixApiClient, Configuration, logger).Execute(cancellationToken);
 
-        AgentLogger.Log("Starting API Message processor");
-        _ = apiMessageProcessor.Execute(cancellationToken);
+        // AgentManagementWorker starts the API message processor with this context.
+        Services.GetRequiredService<ApiMessageContextSource>().SetContext(messageProcessorContext);
 
         StartDebugService(cancellationToken);
 
@@ -207,8 +205,12 @@ public class AgentHost
         await pipelineRun;
     }
 
+    /// <summary>
+    /// AgentManagementWorker starts the debug service with this context where the runtime supports it.
+    /// </summary>
     protected virtual void StartDebugService(CancellationToken cancellationToken)
     {
+        Services.GetRequiredService<AgentDebugContextSource>().SetContext(new AgentDebugContext(_pipeline.TraceManager, _pipeline.AsyncCorrelationManager));
     }
 
     protected virtual void StopDebugService()
@@ -400,7 +402,7 @@ public class AgentHost
     }
 
     /// <summary>
-    /// Once DebugDataEnable has been seen, the real transmitter is never swapped back, even if the
+    /// Once DebugDataEnable has been seen, debug data transmission stays enabled, even if the
     /// setting is later removed.
     /// </summary>
     private void CustomSettingsChanged(object sender, EventArgs e )
@@ -409,15 +411,8 @@ public class AgentHost
 
         if (Configuration.HasCustomSetting("DebugDataEnable"))
         {
-            if (_debugDataTransmitter is not DebugDataTransmitter)
-            {
-                AgentLogger.LogDebug("Starting DebugData transmission");
-                var debugDataTransmitter = new DebugDataTransmitter(Services.GetRequiredService<ILogger<DebugDataTransmitter>>(), _elrolixApiClient);
-                debugDataTransmitter.Initialize(AgentSettingsStore);
-                debugDataTransmitter.Enable();
-                _ = debugDataTransmitter.RunAsync(_stopToken);
-                _debugDataTransmitter = debugDataTransmitter;
-            }
+            AgentLogger.LogDebug("Starting DebugData transmission");
+            Services.GetRequiredService<DebugDataTransmitter>().Enable();
         }
 
         if (Configuration.HasCustomSetting("AutoStatsRefresh"))

@@ -25,6 +25,7 @@ using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.Agent.Logging;
 using Mindscape.Elrolix.Agent.Services;
 using Mindscape.Elrolix.Agent.Services.Blacklist;
+using Mindscape.Elrolix.Agent.Services.DebugDataTransmission;
 using Mindscape.Elrolix.Agent.Services.Messaging;
 using Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
@@ -81,10 +82,17 @@ public static class Program
         services.AddSingleton<IApplicationSettingsCache, ApplicationSettingsCache>();
         services.AddSingleton<IApplicationSettingsManagementService, ApplicationSettingsManagementService>();
         services.AddSingleton<IBlacklistFileWriter>(sp => ActivatorUtilities.CreateInstance<BlacklistFileWriterService>(sp, Config(sp).LiveBlacklistingEnabled));
+        services.AddSingleton<DebugDataTransmitter>();
+        services.AddSingleton<ApiMessageContextSource>();
+        services.AddSingleton<AgentDebugContextSource>();
 
         // The metadata services read the endpoint set as their client's BaseAddress.
+        // The Azure instance metadata service answers only requests carrying Metadata: true.
         services.AddHttpClient<AzureInstanceMetadataService>((sp, client) =>
-            client.BaseAddress = new Uri($"http://{Config(sp).AzureMetadataHost}/metadata/instance?api-version=2017-08-01"));
+        {
+            client.BaseAddress = new Uri($"http://{Config(sp).AzureMetadataHost}/metadata/instance?api-version=2017-08-01");
+            client.DefaultRequestHeaders.Add("Metadata", "true");
+        });
         services.AddHttpClient<AWSInstanceMetadataService>((sp, client) =>
             client.BaseAddress = new Uri($"http://{Config(sp).AWSMetadataHost}/2016-09-02/meta-data/"));
         services.AddSingleton<IAgentRuntimeEnvironment>(sp => AzureConfigurationHelper.InAzure
@@ -100,6 +108,7 @@ public static class Program
         services.AddSingleton<LocalFileReceiver>();
         services.AddHostedService<TraceReceiverService>();
         services.AddHostedService<AgentWorker>();
+        services.AddHostedService<AgentManagementWorker>();
 
         var app = builder.Build();
         app.RegisterStatusEndpoints();
