@@ -96,7 +96,7 @@ public class TraceManagerTests
 
         AssertSampleRequest(Assert.Single(_delivered.Delivered));
         Assert.Equal(1, started);
-        Assert.Equal((15L, 1L), (manager.CommandsParsed, manager.TracesProcessed));
+        Assert.Equal((15L, 1L, 1), (manager.CommandsParsed, manager.TracesProcessed, manager.FunctionCounters[4242][102]));
     }
 
     [Fact]

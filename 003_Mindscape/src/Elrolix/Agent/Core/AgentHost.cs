@@ -253,6 +253,7 @@ public class AgentHost
         // sender. Any other sender leaves the statistics untouched.
         if (sender is not AgentStatistics agentStatistics) return;
         Services.GetRequiredService<AgentStatisticsReporter>().Populate(agentStatistics, _pipeline, _agentStartTime, _debugDataTransmitter);
+        PopulateProcessStatistics(agentStatistics);
     }
 
     private void PopulateProcessStatistics(AgentStatistics agentStatistics)

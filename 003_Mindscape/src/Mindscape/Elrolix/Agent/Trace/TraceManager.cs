@@ -451,6 +451,7 @@ namespace Mindscape.Elrolix.Agent.Trace
             {
                 return;
             }
+            UpdateCommandCounters(call);
 
             var builder = GetTraceBuilder(call);
             // A null builder means the command is handled inline or the builder limit was reached,
@@ -483,6 +484,7 @@ namespace Mindscape.Elrolix.Agent.Trace
             {
                 return;
             }
+            UpdateCommandCounters(call);
 
             allocationsBefore = GC.GetAllocatedBytesForCurrentThread();
             timestampBefore = Stopwatch.GetTimestamp();
