@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Elrolix.Tests.Cli;
 
+[Collection(ProcessEnvironmentCollection.Name)]
 public class RgcTests : IDisposable
 {
     private sealed class Lines : IOutputLogger

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Elrolix.Tests.EndToEnd;
 
+[Collection(ProcessEnvironmentCollection.Name)]
 public class AgentStartTests
 {
     [Fact]

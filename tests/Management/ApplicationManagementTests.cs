@@ -20,6 +20,7 @@ namespace Elrolix.Tests.Management;
 /// IIS runs on the stand-in: an applicationHost.config in a temp folder, named by APP_POOL_CONFIG,
 /// with pool ShopPool (worker process 4242) serving site Shop.
 /// </summary>
+[Collection(ProcessEnvironmentCollection.Name)]
 public class ApplicationManagementTests : IDisposable
 {
     private const int WorkerProcessId = 4242;

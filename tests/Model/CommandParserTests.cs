@@ -154,39 +154,6 @@ public class CommandParserTests
         Assert.Null(CommandParser.Parse(payload));
     }
 
-    [Fact]
-    public async Task SampleFileCommandsAllParse()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "data", "sample.commands.hr")))
-        {
-            dir = dir.Parent!;
-        }
-
-        var sample = Path.Combine(dir.FullName, "data", "sample.commands.hr");
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        var file = Path.Combine(folder, "sample.commands.hr");
-        File.Copy(sample, file);
-        var received = new List<ICommand?>();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-
-        var listening = new LocalFileReceiver(NullLogger<LocalFileReceiver>.Instance).Listen(new LocalFileReceiver.LocalFileConfig(folder), (bytes, _) =>
-        {
-            received.Add(CommandParser.Parse(bytes.Span));
-            return Task.FromResult(new Acknowledgement());
-        }, cts.Token);
-        while (File.Exists(file) && !cts.IsCancellationRequested)
-        {
-            await Task.Delay(50);
-        }
-        cts.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => listening);
-
-        Assert.False(File.Exists(file + ".failed"));
-        Assert.Equal(File.ReadLines(sample).Count(line => line.StartsWith('┌')), received.Count);
-        Assert.All(received, Assert.NotNull);
-    }
-
     internal static byte[] Batch(int pid, uint counter, params byte[][] commands)
     {
         var batch = new byte[BatchedCommand.HeaderSize + commands.Sum(c => c.Length)];

@@ -114,8 +114,8 @@ public class AgentHost
     /// </summary>
     public async Task Start(CancellationToken cancellationToken)
     {
-        // The token is kept so that later custom-settings handlers can tie debug transmission and
-        // the stats refresh to the agent's lifetime.
+        // The token is kept so that later custom-settings handlers can tie the stats refresh to the
+        // agent's lifetime.
         _stopToken = cancellationToken;
         _agentStartTime = DateTime.UtcNow;
 
@@ -173,8 +173,7 @@ public class AgentHost
 
         // The factory builds every queue and worker, from the inbound trace queue through thread
         // detection, correlation, post processing, live blacklisting and sampling to the relay
-        // queue. It passes the transmitter held at this moment; later reassignments of the field
-        // are not seen by the pipeline.
+        // queue.
         _pipeline = Services.GetRequiredService<AgentProcessingPipelineFactory>().Create(
             processConfigurationProvider,
             traceTagger,

@@ -15,7 +15,8 @@ public sealed class InstallerOutcomeReader(IAgentPathConfiguration configuration
 
     /// <summary>
     /// A missing file (no installer ran, e.g. a run from source) gives null; a record that cannot
-    /// be read as a summary throws InvalidDataException.
+    /// be read as a summary throws InvalidDataException. The record's Authentication is not
+    /// checked here, so what is read is reported as unverified.
     /// </summary>
     public InstallerOutcomeSummary? ReadCurrent()
     {
@@ -27,8 +28,9 @@ public sealed class InstallerOutcomeReader(IAgentPathConfiguration configuration
 
         try
         {
-            return JsonSerializer.Deserialize<InstallerOutcomeSummary>(File.ReadAllText(path), JsonOptions)
-                   ?? throw new InvalidDataException($"{path} holds no installer outcome.");
+            var summary = JsonSerializer.Deserialize<InstallerOutcomeSummary>(File.ReadAllText(path), JsonOptions)
+                          ?? throw new InvalidDataException($"{path} holds no installer outcome.");
+            return summary with { Authenticated = false };
         }
         catch (JsonException ex)
         {

@@ -1,12 +1,13 @@
 using System.Threading.Channels;
+using Mindscape.Elrolix.Agent.Queue;
 
 namespace Elrolix.Agent.Core.Queue;
 
 /// <summary>
 /// Bounded queue of raw trace payloads that records the highest depth reached after a successful
-/// write.
+/// write. As an IProcessingQueue of byte arrays it takes what the command-stream file receiver reads.
 /// </summary>
-public sealed class InboundTraceQueue
+public sealed class InboundTraceQueue : IProcessingQueue<byte[]>
 {
     private readonly Channel<ReadOnlyMemory<byte>> channel;
     private int highWatermark;
@@ -62,6 +63,10 @@ public sealed class InboundTraceQueue
     {
         return channel.Reader.TryRead(out payload);
     }
+
+    bool IProcessingQueue<byte[]>.Enqueue(byte[] buf) => TryEnqueue(buf);
+
+    byte[] IProcessingQueue<byte[]>.Dequeue() => TryDequeue(out var payload) ? payload.ToArray() : null;
 
     public ValueTask<bool> WaitToReadAsync(CancellationToken token)
     {

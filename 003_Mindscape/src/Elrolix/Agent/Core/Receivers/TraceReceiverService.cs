@@ -4,11 +4,14 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Common.Model;
+using Mindscape.Elrolix.Agent.Logging;
+using Mindscape.Elrolix.Agent.Receivers;
 
 namespace Elrolix.Agent.Core.Receivers;
 
 /// <summary>
-/// Runs the receivers NetworkTransmissionMode names (UDP, TCP, named pipe) and, when
+/// Runs the receivers NetworkTransmissionMode names (UDP, TCP, named pipe, the profiler's
+/// command-stream files in ProfilerCommandStreamFilePath) and, when
 /// LocalInboundTraceFolder is set, the command-file receiver. Each hands what it receives to the
 /// inbound trace queue, which the trace manager reads.
 /// </summary>
@@ -19,6 +22,7 @@ public sealed class TraceReceiverService(
     TcpReceiver tcpReceiver,
     PipeReceiver pipeReceiver,
     LocalFileReceiver localFileReceiver,
+    IAgentLogger agentLogger,
     ILogger<TraceReceiverService> logger) : BackgroundService
 {
     protected override Task ExecuteAsync(CancellationToken stoppingToken)
@@ -52,6 +56,11 @@ public sealed class TraceReceiverService(
         {
             var pipeConfig = new PipeReceiver.PipeConfig(configuration.TraceListenPipeName) { Purpose = "Traces" };
             receivers.Add(Run("Pipe", token => pipeReceiver.Listen(pipeConfig, Enqueue, token), stoppingToken));
+        }
+
+        if (mode.HasFlag(NetworkTransmissionMode.File))
+        {
+            receivers.Add(Run("Command stream", token => Task.Run(() => new FileTraceReceiver(agentLogger, configuration, inboundTraceQueue, token).Execute(), token), stoppingToken));
         }
 
         if (!string.IsNullOrWhiteSpace(configuration.LocalInboundTraceFolder))

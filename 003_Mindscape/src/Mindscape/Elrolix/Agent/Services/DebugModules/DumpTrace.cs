@@ -28,8 +28,8 @@ public class DumpTrace : DebugModuleBase, IDebugModule
             
         var result = new StringBuilder();
         // The list is copied before enumeration so indexes and the count stay consistent while the
-        // output is built.
-        var allTraces = new List<ITraceDetails>(selectedTrace.Value.CurrentTraces);
+        // output is built. A builder whose trace has completed holds a null entry, which is skipped.
+        var allTraces = new List<ITraceDetails>(selectedTrace.Value.CurrentTraces.Where(t => t != null));
         for (var i = 0; i < allTraces.Count; i++)
         {
             var trace = allTraces[i];
