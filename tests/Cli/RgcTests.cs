@@ -63,7 +63,7 @@ public class RgcTests : IDisposable
     [Fact]
     public void SessionIsRecordedListedUploadedToTheConfiguredApiAndDeleted()
     {
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         var requests = new ConcurrentQueue<(string Method, string Path, string? ApiKey, byte[] Body)>();
         using var api = new HttpListener();
         api.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -124,15 +124,6 @@ public class RgcTests : IDisposable
         var unknown = Rgc(environment, "-bogus");
         Assert.Equal(10, unknown.ExitCode);
         Assert.Contains("rgc.exe -agenttail", unknown.Output);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static (int ExitCode, string Output) Rgc(Dictionary<string, string> environment, params string[] args)

@@ -15,7 +15,7 @@ public class AgentStartTests
     {
         var dir = Directory.CreateTempSubdirectory("elrolix-agent-").FullName;
         var inbound = Directory.CreateDirectory(Path.Combine(dir, "inbound")).FullName;
-        int apiPort = FreePort(), managementPort = FreePort(), debugPort = FreePort();
+        int apiPort = TestSupport.FreePort(), managementPort = TestSupport.FreePort(), debugPort = TestSupport.FreePort();
         using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{apiPort}/" } };
         api.Start();
         var bulk = new TaskCompletionSource<byte[]>();
@@ -30,8 +30,8 @@ public class AgentStartTests
             ["AgentManagementListeningPort"] = managementPort.ToString(),
             ["DebugEndpoint"] = $"http://127.0.0.1:{debugPort}/",
             ["TraceUdpMulticastAddress"] = "127.0.0.1",
-            ["TraceUdpListeningPort"] = FreePort().ToString(),
-            ["TraceTcpListeningPort"] = FreePort().ToString(),
+            ["TraceUdpListeningPort"] = TestSupport.FreePort().ToString(),
+            ["TraceTcpListeningPort"] = TestSupport.FreePort().ToString(),
             ["LocalInboundTraceFolder"] = inbound,
             ["SettingsDirectoryPath"] = Path.Combine(dir, "settings"),
             ["LogDirectoryPath"] = Path.Combine(dir, "logs"),
@@ -48,7 +48,7 @@ public class AgentStartTests
         await app.StartAsync();
         try
         {
-            File.Copy(SampleCommands(), Path.Combine(inbound, "sample.commands.hr"));
+            File.Copy(TestSupport.SampleCommandsFile(), Path.Combine(inbound, "sample.commands.hr"));
 
             var bundle = Assert.Single(TraceCompressionHelpers.Decompress(await bulk.Task.WaitAsync(TimeSpan.FromSeconds(30))));
             Assert.Equal("sample-api-key", bundle.ApiKey);
@@ -107,25 +107,5 @@ public class AgentStartTests
                 bulk.TrySetResult(body.ToArray());
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private static string SampleCommands()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "data", "sample.commands.hr")))
-        {
-            dir = dir.Parent!;
-        }
-
-        return Path.Combine(dir.FullName, "data", "sample.commands.hr");
     }
 }

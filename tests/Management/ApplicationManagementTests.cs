@@ -30,13 +30,6 @@ public class ApplicationManagementTests : IDisposable
     private readonly AgentConfiguration _configuration;
     private readonly AgentSettingsStore _store;
 
-    private sealed class NullAgentLogger : Mindscape.Elrolix.Agent.Common.Logging.ILogger
-    {
-        public void Log(string message) { }
-        public void LogDebug(string message) { }
-        public void LogException(Exception exception) { }
-    }
-
     // The worker process is not a real one, so its runtime is given.
     private sealed class CoreClrInspector : IApplicationRuntimeInspector
     {

@@ -27,18 +27,11 @@ public class BlacklistAndSettingsTests : IDisposable
     private readonly AgentSettingsStore _store;
     private readonly BlacklistFileWriterService _writer;
 
-    private sealed class NullAgentLogger : Mindscape.Elrolix.Agent.Common.Logging.ILogger
-    {
-        public void Log(string message) { }
-        public void LogDebug(string message) { }
-        public void LogException(Exception exception) { }
-    }
-
     public BlacklistAndSettingsTests()
     {
         File.WriteAllText(Path.Combine(_directory, "agent-configuration.json"),
             $$"""{"ApiKeyConfiguration":[{"Identifier":"app","ApiKey":"{{ApiKey}}"}]}""");
-        var port = FreePort();
+        var port = TestSupport.FreePort();
         _configuration = new AgentConfiguration(new NameValueCollection
         {
             ["ApiEndpoint"] = $"http://127.0.0.1:{port}/",
@@ -49,15 +42,6 @@ public class BlacklistAndSettingsTests : IDisposable
     }
 
     public void Dispose() => Directory.Delete(_directory, true);
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private string BlacklistFile() => File.ReadAllText(BlacklistUtils.GetBlacklistFilePath(_configuration, ApiKey));
 

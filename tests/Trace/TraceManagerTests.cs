@@ -59,12 +59,7 @@ public class TraceManagerTests
     /// </summary>
     private static byte[][] SampleCommands()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "data", "sample.commands.hr")))
-        {
-            dir = dir.Parent!;
-        }
-        return File.ReadLines(Path.Combine(dir.FullName, "data", "sample.commands.hr"))
+        return File.ReadLines(TestSupport.SampleCommandsFile())
             .Where(line => line.StartsWith('┌'))
             .Select(line => JsonSerializer.Deserialize<int[]>(line[1..])!.Select(b => (byte)b).ToArray())
             .ToArray();

@@ -16,10 +16,7 @@ public class RelayWorkerTests
     [Fact]
     public async Task EachApiKeyGetsItsOwnPackageAndARefusedPackageIsSentAgainInHalves()
     {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestSupport.FreePort();
         using var api = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         api.Start();
         var received = new List<(string Key, int Bundles)>();
