@@ -65,6 +65,7 @@ public class AgentStartTests
             // The debug service answers from the running agent.
             var stats = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{debugPort}/stats")).RootElement;
             Assert.Equal(1, stats.GetProperty("TraceStatistics").GetProperty("TotalProcessed").GetInt64());
+            Assert.True(stats.GetProperty("EnvironmentStatistics").GetProperty("ProcessPrivateWorkingSet_HighWatermark").GetInt64() > 0);
         }
         finally
         {

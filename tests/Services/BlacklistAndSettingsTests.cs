@@ -5,6 +5,7 @@ using System.Text;
 using Elrolix.Agent.Core.Services;
 using Elrolix.Agent.Core.Services.Messaging;
 using Elrolix.Agent.Core.Transmitters;
+using Elrolix.Common.Primitive.DateProvider;
 using Microsoft.Extensions.Logging.Abstractions;
 using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Common.Model;
@@ -12,6 +13,7 @@ using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.Agent.Common.Utilities;
 using Mindscape.Elrolix.Agent.Model;
 using Mindscape.Elrolix.Agent.Queue;
+using Mindscape.Elrolix.Agent.Sampling;
 using Mindscape.Elrolix.Agent.Services;
 using Mindscape.Elrolix.Agent.Services.Blacklist;
 using Mindscape.Elrolix.APM.Messages.Binary;
@@ -93,9 +95,9 @@ public class BlacklistAndSettingsTests : IDisposable
         using var server = new HttpListener();
         server.Prefixes.Add(_configuration.ApiEndpoint);
         server.Start();
-        var request = server.GetContextAsync().ContinueWith(async received =>
+        async Task<(string, string, string?, string)> Answer()
         {
-            var context = await received;
+            var context = await server.GetContextAsync();
             var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
             var reply = Encoding.UTF8.GetBytes($$$"""
                 {"ApplicationSettings":{"{{{ApiKey}}}":{
@@ -108,13 +110,20 @@ public class BlacklistAndSettingsTests : IDisposable
             await context.Response.OutputStream.WriteAsync(reply);
             context.Response.Close();
             return (context.Request.HttpMethod, context.Request.Url!.AbsolutePath, context.Request.Headers["x-apikey"], body);
-        }).Unwrap();
+        }
+        var request = Answer();
+        _ = Answer(); // the fetch the sampler factory starts for a key it sees first
         var cache = new ApplicationSettingsCache();
         var managementService = new AgentManagementService(_configuration, _store, cache,
             new ElrolixApiRequestHandler(new ElrolixApiClient(NullLogger<ElrolixApiClient>.Instance, new HttpClient())),
             NullLogger<AgentManagementService>.Instance);
         var service = new ApplicationSettingsManagementService(managementService, cache, _store, _writer, _configuration,
             NullLogger<ApplicationSettingsManagementService>.Instance);
+        // The key's sampler is first built from its stored configuration.
+        var samplers = new DataSamplerFactory(new ProcessConfigurationService(_store), _store, service, cache,
+            DateProvider.Instance, NullLogger.Instance, CancellationToken.None);
+        var bundle = new DetailsBundle(new TraceDetails(1, 2, 3, ApiKey));
+        samplers.GetDataSampler(bundle);
 
         var (success, _) = await service.UpdateAll(CancellationToken.None);
 
@@ -128,6 +137,7 @@ public class BlacklistAndSettingsTests : IDisposable
         Assert.Equal(new[] { "-App.Noise" }, stored.UserDefinedBlacklist);
         Assert.Equal("-App.Noise", BlacklistFile());
         Assert.Equal(DataSamplingMethod.Simple, cache.GetSamplingConfiguration(ApiKey).SamplingMethod);
+        Assert.IsType<SimpleRateSampler>(samplers.GetDataSampler(bundle));
         Assert.True(_configuration.HasCustomSetting("AutoStatsRefresh"));
         // A response older than the stored one is not taken.
         Assert.False(cache.Store(ApiKey, new AgentApplicationSettings(), DateTimeOffset.UtcNow.AddHours(-1)));

@@ -1,7 +1,10 @@
 using System.Collections.Specialized;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Elrolix.Agent.Common.ProfilerConfiguration;
 using Elrolix.Agent.Core.Queue;
+using Elrolix.Agent.Core.Receivers;
 using Elrolix.Common.Primitive.DateProvider;
 using Elrolix.Tests.Model;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -106,6 +109,41 @@ public class TraceManagerTests
         Feed(manager, setup, requestEnd);
         Assert.Empty(_delivered.Delivered);
         Feed(manager, requestStart);
+
+        AssertSampleRequest(Assert.Single(_delivered.Delivered));
+    }
+
+    [Fact]
+    public async Task CommandsSplitAcrossTcpReadsBuildTheTrace()
+    {
+        var manager = CreateManager();
+        var commands = SampleCommands();
+        var port = TestSupport.FreePort();
+        using var stop = new CancellationTokenSource();
+        var listening = new TcpReceiver(NullLogger<TcpReceiver>.Instance).Listen(new TcpReceiver.TcpConfig { ListeningPort = port },
+            (payload, _) => { _queue.Enqueue(payload); return Acknowledgement.EmptyAcknowledgmentTask; }, stop.Token);
+
+        using (var client = new TcpClient { NoDelay = true })
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            // A batch over 255 bytes, then each command's first byte on its own.
+            await stream.WriteAsync(CommandParserTests.Batch(4242, 1, commands[..7]));
+            foreach (var command in commands[7..])
+            {
+                await Task.Delay(50);
+                await stream.WriteAsync(command.AsMemory(0, 1));
+                await Task.Delay(50);
+                await stream.WriteAsync(command.AsMemory(1));
+            }
+        }
+        for (var wait = 0; wait < 100 && _queue.Count < 9; wait++)
+        {
+            await Task.Delay(50);
+        }
+        stop.Cancel();
+        await listening;
+        manager.ExecuteOnce();
 
         AssertSampleRequest(Assert.Single(_delivered.Delivered));
     }

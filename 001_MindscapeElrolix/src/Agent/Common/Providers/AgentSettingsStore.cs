@@ -196,11 +196,11 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
                 _agentSettings.ProcessConfiguration.Add(existingProcessConfiguration);
             }
 
-            // A null key keeps the stored key, and the key index is refreshed only on the next
-            // Reload.
+            // A null key keeps the stored key.
             if (configuration.ApiKey != null)
             {
                 existingProcessConfiguration.ApiKey = configuration.ApiKey;
+                UpdateApiKeyToProcessConfigurationMap();
             }
 
             existingProcessConfiguration.SetStartupPeriod(configuration.StartupPeriod);

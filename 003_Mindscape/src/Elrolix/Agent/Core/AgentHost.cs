@@ -143,6 +143,8 @@ public class AgentHost
         // The transmitter takes no package until the DebugDataEnable custom setting enables it;
         // AgentManagementWorker runs its delivery.
         _debugDataTransmitter = Services.GetRequiredService<DebugDataTransmitter>();
+        // The custom settings the agent started with; later changes raise CustomSettingsChanged.
+        CustomSettingsChanged(this, EventArgs.Empty);
 
         StartAgentRegistration(cancellationToken);
 

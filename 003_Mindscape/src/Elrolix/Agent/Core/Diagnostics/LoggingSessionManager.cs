@@ -75,7 +75,7 @@ namespace Elrolix.Agent.Core.Diagnostics
                 .Select(dir => new SessionDetail
                 {
                     SessionId = dir.Name,
-                    CreatedOn = dir.LastAccessTime,
+                    CreatedOn = dir.CreationTime,
                     SessionDirectory = dir
                 })
                 .ToList();
@@ -84,14 +84,13 @@ namespace Elrolix.Agent.Core.Diagnostics
                                         .Select(file => new SessionDetail
                                         {
                                             SessionId = Path.GetFileNameWithoutExtension(file.Name),
-                                            CreatedOn = file.LastAccessTime,
+                                            CreatedOn = file.CreationTime,
                                             SessionPackage = file
                                         })
                                         .ToList();
 
             directories.AddRange(zippedPackages);
-            // Numbers run from 1 in order of last access time, oldest first. Reading a session can
-            // change its number on a later call.
+            // Numbers run from 1 in order of creation time, oldest first; a zip keeps its folder's.
             directories = directories.OrderBy(x => x.CreatedOn).ToList();
 
             for (var sessionNo = 0; sessionNo < directories.Count; ++sessionNo)
@@ -112,7 +111,7 @@ namespace Elrolix.Agent.Core.Diagnostics
                 return null;
             }
 
-            // With no argument the newest session by access time is picked.
+            // With no argument the newest session by creation time is picked.
             if (string.IsNullOrEmpty(sessionIdOrIndex))
             {
                 return sessions.MaxBy(x => x.CreatedOn);

@@ -111,7 +111,8 @@ public sealed class LocalFileReceiver(ILogger<LocalFileReceiver> logger)
         // machine-order length that counts itself, then the rest of the command.
         while (fs.Position < fs.Length)
         {
-            int len = await fs.ReadAsync(commandLengthBuffer.AsMemory(0, 2), token);
+            // A file cut short ends in EndOfStreamException, so it is renamed .failed.
+            await fs.ReadExactlyAsync(commandLengthBuffer.AsMemory(0, 2), token);
             var expectedLength = BitConverter.ToInt16(commandLengthBuffer, 0);
             // A length of 0 or 1 could not hold its own header, and negative values come from
             // lengths above 32767.
@@ -123,7 +124,7 @@ public sealed class LocalFileReceiver(ILogger<LocalFileReceiver> logger)
             // The length prefix stays at the front of the buffer, so the handler sees the same
             // bytes as over TCP.
             Array.Copy(commandLengthBuffer, commandBuffer, 2);
-            int read = await fs.ReadAsync(commandBuffer.AsMemory(2, expectedLength - 2), token);
+            await fs.ReadExactlyAsync(commandBuffer.AsMemory(2, expectedLength - 2), token);
             await onReceive((ReadOnlyMemory<byte>)commandBuffer, token);
         }
     }

@@ -86,11 +86,9 @@ public sealed class TcpReceiver(ILogger<TcpReceiver> logger)
                 {
                     bytesReceivedSoFar += curr;
 
-                    // read the command length if we don't have one yet
-                    if (expectedLength == 0)
+                    // read the command length if we don't have one yet and both its bytes are here
+                    if (expectedLength == 0 && bytesReceivedSoFar >= 2)
                     {
-                        // The length is read from the first two bytes even if only one has arrived
-                        // yet.
                         expectedLength = ReadCommandLength(bufferMem);
                     }
 
@@ -111,7 +109,7 @@ public sealed class TcpReceiver(ILogger<TcpReceiver> logger)
                             // 6-byte command leaves 4 bytes starting at index 0.
                             bufferMem.Slice(start, end).CopyTo(bufferMem);
                             bytesReceivedSoFar -= expectedLength;
-                            expectedLength = ReadCommandLength(bufferMem);
+                            expectedLength = bytesReceivedSoFar >= 2 ? ReadCommandLength(bufferMem) : 0;
                         }
                         else
                         {

@@ -73,9 +73,8 @@ public sealed class AgentStatisticsReporter(ILogger<AgentStatisticsReporter> log
             statistics.QueueStatistics.RelayQueueLength_HighWatermark =
                 Math.Max(statistics.QueueStatistics.RelayQueueLength, statistics.QueueStatistics.RelayQueueLength_HighWatermark);
 
-            // Working set and free memory are read back from the statistics object and not set
-            // here, so they must be filled in elsewhere first or these watermarks track stale
-            // values.
+            // Working set and free memory are read from the system when the statistics object is
+            // asked for them.
             statistics.EnvironmentStatistics.ProcessPrivateWorkingSet_HighWatermark =
                 Math.Max(statistics.EnvironmentStatistics.ProcessPrivateWorkingSet, statistics.EnvironmentStatistics.ProcessPrivateWorkingSet_HighWatermark);
             // The low watermark is a Min, so if it starts at 0 it never rises and stays 0; it

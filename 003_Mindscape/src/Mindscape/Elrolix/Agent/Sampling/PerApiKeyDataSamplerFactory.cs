@@ -48,7 +48,14 @@ public class PerApiKeyDataSamplerFactory : IPerApiKeyDataSamplerFactory
         // Runs before the null check: a null configuration still yields a sampler, via the None
         // method, that accepts everything.
         _defaultApiKeyDataSampler = CreateDataSamplerForProcess(processConfiguration);
-        _processConfiguration = processConfiguration;
+        // A copy of the sampling settings: the settings store changes its configurations in place
+        // when new settings arrive, and SamplingIsDifferent must see what these samplers were built from.
+        _processConfiguration = processConfiguration == null ? null : new ProcessConfiguration
+        {
+            SamplingMethod = processConfiguration.SamplingMethod,
+            SamplingConfig = processConfiguration.SamplingConfig,
+            SamplingOverrides = processConfiguration.SamplingOverrides
+        };
 
         if (processConfiguration != null)
         {

@@ -1,13 +1,27 @@
 namespace Mindscape.Elrolix.Agent.Statistics;
 
 /// <summary>
-/// Memory of the agent process and of the system, with their watermarks.
+/// Memory of the agent process and of the system, read when asked, with their watermarks.
 /// </summary>
 public class EnvironmentStatistics
 {
-    public long ProcessPrivateWorkingSet { get; set; }
+    /// <summary>
+    /// The physical memory mapped to the agent process.
+    /// </summary>
+    public long ProcessPrivateWorkingSet => Environment.WorkingSet;
     public long ProcessPrivateWorkingSet_HighWatermark { get; set; }
-    public long SystemFreeMemory { get; set; }
+
+    /// <summary>
+    /// The physical memory not in use, as of the last garbage collection.
+    /// </summary>
+    public long SystemFreeMemory
+    {
+        get
+        {
+            var memory = GC.GetGCMemoryInfo();
+            return memory.TotalAvailableMemoryBytes - memory.MemoryLoadBytes;
+        }
+    }
 
     /// <summary>
     /// Only ever lowered (Math.Min), so it starts at the highest value.

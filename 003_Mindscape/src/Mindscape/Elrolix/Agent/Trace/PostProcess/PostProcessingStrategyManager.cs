@@ -50,7 +50,8 @@ public class PostProcessingStrategyManager : IPostProcessingStrategyManager
         _discardTerminatedTraces = configuration.DiscardTerminatedTraces;
         _configuration = configuration;
         // The custom setting only needs to be present; when it is, all bundles go to the default
-        // strategy.
+        // strategy. It is read from the settings the agent started with, then on each change.
+        _defaultOnly = _configuration.HasCustomSetting("PostProcessingStrategyDefaultOnly");
         _configuration.CustomSettingsChanged += (s, e) => { _defaultOnly = _configuration.HasCustomSetting("PostProcessingStrategyDefaultOnly"); };
     }
 
