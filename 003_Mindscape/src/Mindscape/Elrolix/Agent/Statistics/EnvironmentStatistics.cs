@@ -12,12 +12,21 @@ public class EnvironmentStatistics
     public long ProcessPrivateWorkingSet_HighWatermark { get; set; }
 
     /// <summary>
-    /// The physical memory not in use, as of the last garbage collection.
+    /// The physical memory available: MemAvailable where /proc/meminfo gives it, elsewhere what the
+    /// last garbage collection saw.
     /// </summary>
     public long SystemFreeMemory
     {
         get
         {
+            var available = File.Exists("/proc/meminfo")
+                ? File.ReadLines("/proc/meminfo").FirstOrDefault(line => line.StartsWith("MemAvailable:"))
+                : null;
+            if (available != null)
+            {
+                return long.Parse(available.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+            }
+
             var memory = GC.GetGCMemoryInfo();
             return memory.TotalAvailableMemoryBytes - memory.MemoryLoadBytes;
         }
