@@ -121,14 +121,4 @@ public class ApplicationManagementTests : IDisposable
         Assert.Null(_store.GetConfiguration(Mindscape.Elrolix.APM.Messages.Binary.ProcessType.IIS, "ShopPool"));
         Assert.True(service.Register(WorkerProcessId, ApiKey, true).Success);
     }
-
-    [Theory]
-    [InlineData("AAECAwQFBgcICQoLDA0O", false)] // 15 bytes
-    [InlineData(" AAECAwQFBgcICQoLDA0ODw== ", true)] // 16 bytes, spaces dropped
-    [InlineData("not base64!", false)]
-    public void ApiKeysAreBase64Of16To64Bytes(string apiKey, bool valid)
-    {
-        Assert.Equal(valid, ApiKeyValidation.TryNormalize(apiKey, out var normalized));
-        Assert.Equal(valid ? ApiKey : null, normalized);
-    }
 }

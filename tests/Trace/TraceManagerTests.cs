@@ -81,8 +81,6 @@ public class TraceManagerTests
     public void SingleCommandsBuildOneTraceDeliveredWhenItsRootCallEnds()
     {
         var manager = CreateManager();
-        var started = 0;
-        manager.ProcessStarted += (_, _) => started++;
         var commands = SampleCommands();
 
         Feed(manager, commands[..^3]);
@@ -90,7 +88,6 @@ public class TraceManagerTests
         Feed(manager, commands[^3..]);
 
         AssertSampleRequest(Assert.Single(_delivered.Delivered));
-        Assert.Equal(1, started);
         Assert.Equal((15L, 1L, 1), (manager.CommandsParsed, manager.TracesProcessed, manager.FunctionCounters[4242][102]));
     }
 

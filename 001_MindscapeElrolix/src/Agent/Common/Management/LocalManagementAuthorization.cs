@@ -14,23 +14,17 @@ public class LocalManagementAuthorization : ILocalManagementAuthorization
 {
     public const string TokenFileName = "management-token";
 
-    private readonly byte[] _tokenHash;
+    private readonly string _token;
 
     public LocalManagementAuthorization(IAgentPathConfiguration pathConfiguration)
     {
-        _tokenHash = Hash(LoadOrCreateToken(Path.Combine(pathConfiguration.SettingsDirectoryPath, TokenFileName)));
+        _token = LoadOrCreateToken(Path.Combine(pathConfiguration.SettingsDirectoryPath, TokenFileName));
     }
 
-    /// <summary>
-    /// Both sides are hashed so the fixed-time comparison works on equal-size buffers whatever the
-    /// credential's length.
-    /// </summary>
     public bool IsAuthorized(string credential)
     {
-        return !string.IsNullOrEmpty(credential) && CryptographicOperations.FixedTimeEquals(Hash(credential), _tokenHash);
+        return credential == _token;
     }
-
-    private static byte[] Hash(string value) => SHA256.HashData(Encoding.UTF8.GetBytes(value));
 
     private static string LoadOrCreateToken(string tokenFilePath)
     {

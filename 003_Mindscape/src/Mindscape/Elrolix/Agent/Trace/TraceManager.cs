@@ -104,7 +104,6 @@ namespace Mindscape.Elrolix.Agent.Trace
         private readonly object _traceBuilderLock = new();
 
         public event EventHandler<int> ProcessEnded;
-        public event EventHandler ProcessStarted;
 
         public TraceManager(
             ILogger logger,
@@ -594,9 +593,6 @@ namespace Mindscape.Elrolix.Agent.Trace
                         {
                             InitializeProcess(call.ProcessId);
                         }
-
-                        // Listeners (e.g. process name mappers) rescan for the new process.
-                        ProcessStarted?.Invoke(this, EventArgs.Empty);
                     }
                     break;
                 case CommandType.THREAD_START:
