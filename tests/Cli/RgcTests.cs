@@ -9,6 +9,7 @@ using Elrolix.Tests.Model;
 using Mindscape.Elrolix.Agent.Common;
 using Mindscape.Elrolix.Agent.Common.Diagnostics.Commands;
 using Mindscape.Elrolix.Agent.Common.Diagnostics.Log;
+using Mindscape.Elrolix.Agent.Common.Diagnostics.Log.Profiler;
 using Mindscape.Elrolix.Agent.Common.Model;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 using Xunit;
@@ -58,6 +59,31 @@ public class RgcTests : IDisposable
         Assert.True(thread.Join(5000));
         Assert.Null(failure);
         Assert.Contains("[26b]: PROFILER_VERSION [7:3] @1000: version '5.1.0'", output.Text);
+    }
+
+    [Fact]
+    public void ProfilerTailPrintsTheLogDatagramsSentToItsPort()
+    {
+        var output = new Lines();
+        var tail = new ProfilerTailCommand(output, new AgentConfiguration(new NameValueCollection()));
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try { tail.Execute(); }
+            catch (Exception e) { failure = e; }
+        });
+        thread.Start();
+
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); !output.Text.Contains("profiler log line") && DateTime.UtcNow < deadline; Thread.Sleep(200))
+        {
+            using var sender = new UdpClient();
+            sender.Send("profiler log line\0"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, UdpReceiver.LOG_PROFILER_PORT));
+        }
+        tail.Complete();
+
+        Assert.True(thread.Join(5000));
+        Assert.Null(failure);
+        Assert.Matches(@"\] 127\.0\.0\.1:\d+: profiler log line\n", output.Text);
     }
 
     [Fact]
@@ -124,6 +150,24 @@ public class RgcTests : IDisposable
         var unknown = Rgc(environment, "-bogus");
         Assert.Equal(10, unknown.ExitCode);
         Assert.Contains("rgc.exe -agenttail", unknown.Output);
+    }
+
+    [Fact]
+    public void TestPrintsTheProfilerVariablesAndWhetherTheProfilerIsLoaded()
+    {
+        var environment = new Dictionary<string, string>
+        {
+            ["Elrolix_SettingsDirectoryPath"] = Path.Combine(_root, "settings"),
+            ["PROTON_API_KEY"] = "test-key", ["CORECLR_ENABLE_PROFILING"] = "0", ["OTHER_SETTING"] = "not-printed"
+        };
+
+        var test = Rgc(environment, "-test");
+
+        Assert.Equal(0, test.ExitCode);
+        Assert.Contains("PROTON_API_KEY=test-key\n", test.Output);
+        Assert.Contains("CORECLR_ENABLE_PROFILING=0\n", test.Output);
+        Assert.DoesNotContain("not-printed", test.Output);
+        Assert.Contains("ElrolixProfiler.dll is not loaded", test.Output);
     }
 
     private static (int ExitCode, string Output) Rgc(Dictionary<string, string> environment, params string[] args)
