@@ -19,7 +19,6 @@ public class ProcessConfigurationServiceTests : IDisposable
         store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("shop") { ApiKey = "shop-key" });
         store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("blog") { ApiKey = "default-key" });
         store.SaveChanges();
-        store.Reload();
         // As the trace manager records each process's PROCESS_TYPE command; process 3 reported none.
         var service = new ProcessConfigurationService(store);
         service.SetProfilerProcessInfo(1, ProcessType.DotNetCore, "shop-key", null);
