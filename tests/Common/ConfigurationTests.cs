@@ -25,6 +25,7 @@ public class ConfigurationTests
             ["Elrolix_TraceUdpListeningPort"] = "not a port",
             ["Elrolix_NetworkTransmissionMode"] = "Udp,NamedPipe,Bogus",
             ["ApiEndpoint"] = "http://127.0.0.2:1",
+            ["Elrolix_CustomSettings"] = "DebugDataEnable;;Level=1;level=2;",
         });
 
         var configuration = new AgentConfigurationBuilder(environment).AddEnvironmentVariables("Elrolix_").Build();
@@ -36,6 +37,9 @@ public class ConfigurationTests
         Assert.Equal(2799, configuration.TraceUdpListeningPort);
         Assert.Equal(IPAddress.Parse("239.100.15.215"), configuration.TraceUdpMulticastAddress);
         Assert.Equal(NetworkTransmissionMode.Udp | NetworkTransmissionMode.NamedPipe, configuration.NetworkTransmissionMode);
+        // Empty segments and a repeated key (the last value wins) are taken.
+        Assert.True(configuration.HasCustomSetting("debugdataenable"));
+        Assert.Equal("2", configuration.GetCustomSetting("Level"));
     }
 
     [Fact]

@@ -220,15 +220,14 @@ namespace Mindscape.Elrolix.Agent.Common
                         {
                             // Only the first two '=' parts are kept, so "a=b=c" stores a→"b".
                             var index = setting.Split('=');
-                            // Add throws on a repeated key (case-insensitive), so a setting listed
-                            // twice makes the assignment fail.
-                            _customSettingsValues.Add(index[0].ToLowerInvariant(), index[1]);
+                            // A repeated key (case-insensitive) keeps the last value given.
+                            _customSettingsValues[index[0].ToLowerInvariant()] = index[1];
                         }
                         else
                         {
                             // A bare flag maps to its own original text, so HasCustomSetting is
                             // true for it and the lookup returns that text.
-                            _customSettingsValues.Add(setting.ToLowerInvariant(), setting);
+                            _customSettingsValues[setting.ToLowerInvariant()] = setting;
                         }
                     }
                 }
