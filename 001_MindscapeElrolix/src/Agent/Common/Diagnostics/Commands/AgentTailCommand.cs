@@ -37,14 +37,14 @@ public class AgentTailCommand : CommandBase
     }
 
     /// <summary>
-    /// A missing or unparsable raw value leaves raw mode off. Record mode is never set by this
+    /// The raw flag without a value turns raw mode on; an absent flag or unparsable value leaves it off. Record mode is never set by this
     /// constructor, so it stays false.
     /// </summary>
     public AgentTailCommand(CommandLineParserBase cmd, IOutputLogger outputLogger, IAgentConfiguration agentConfiguration)
     {
         bool rawMode = false;
         if (cmd.Has(RawParameter))
-            bool.TryParse(cmd[RawParameter].Value, out rawMode);
+            rawMode = string.IsNullOrEmpty(cmd[RawParameter].Value) || (bool.TryParse(cmd[RawParameter].Value, out var parsedRaw) && parsedRaw);
         _rawMode = rawMode;
         _outputLogger = outputLogger;
         _agentConfiguration = agentConfiguration;
