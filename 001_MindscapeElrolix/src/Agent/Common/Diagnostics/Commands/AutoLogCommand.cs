@@ -26,6 +26,8 @@ public class AutoLogCommand : CommandBase
 
     private System.Timers.Timer _sessionTimer;
 
+    private readonly System.Threading.ManualResetEventSlim _sessionCompleted = new(false);
+
     public AutoLogCommand(ILoggingSessionManager loggingSessionManager, TimeSpan logSessionLength, IOutputLogger outputLogger)
     {
         _loggingSessionManager = loggingSessionManager;
@@ -68,8 +70,8 @@ public class AutoLogCommand : CommandBase
 
         _loggingSession.Start();
 
-        // The upload starts right after Start returns. If Start does not block for the session
-        // length, the upload happens before the timer completes the session.
+        // The upload waits until the session has been completed.
+        _sessionCompleted.Wait();
         UploadSessionCommand uploadSessionCommand = new(_loggingSessionManager, _loggingSession.SessionId, _outputLogger);
         uploadSessionCommand.Execute();
     }
@@ -84,6 +86,7 @@ public class AutoLogCommand : CommandBase
         _sessionTimer?.Dispose();
         _loggingSession.End();
         _loggingSession.Dispose();
+        _sessionCompleted.Set();
     }
 
     internal ILoggingSession LoggingSession => _loggingSession;
