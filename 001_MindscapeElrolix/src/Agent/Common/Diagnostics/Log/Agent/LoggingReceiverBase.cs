@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CommunityToolkit.HighPerformance;
 using Mindscape.Elrolix.APM.Utilities;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 
@@ -34,6 +33,8 @@ public abstract class LoggingReceiverBase : IDisposable
     private readonly bool _rawMode;
 
     private readonly bool _recordMode;
+
+    private volatile bool _processing;
 
     protected LoggingReceiverBase(string recordingOutputFolder, IOutputLogger logger, bool rawMode, bool recordMode)
     {
@@ -70,6 +71,7 @@ public abstract class LoggingReceiverBase : IDisposable
     /// </summary>
     public async Task ProcessQueue(string filePath, CancellationToken token)
     {
+        _processing = true;
         while (!token.IsCancellationRequested)
         {
             try
@@ -87,19 +89,20 @@ public abstract class LoggingReceiverBase : IDisposable
                 if (!string.IsNullOrWhiteSpace(filePath))
                 {
                     var command = CommandParser.Parse(payload.Span);
-                    // The dump line serialises the stream object wrapping the payload rather than
-                    // decoding the payload, followed by the parsed command on the next line.
-                    await using var memoryStream = payload.AsStream();
-                    await File.AppendAllLinesAsync(filePath, new[] { $"┌{string.Empty,42}{JsonSerializer.Serialize(memoryStream)}", "└" + (command?.ToString() ?? "returned null") }, token);
+                    // The dump line holds the payload as a JSON array of byte values, as command
+                    // files do, followed by the parsed command on the next line.
+                    await File.AppendAllLinesAsync(filePath, new[] { $"┌{string.Empty,42}{JsonSerializer.Serialize(payload.ToArray().ToList())}", "└" + (command?.ToString() ?? "returned null") }, token);
                 }
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                _processing = false;
                 throw;
             }
         }
         queue.Clear();
+        _processing = false;
     }
 
     /// <summary>
@@ -215,13 +218,13 @@ public abstract class LoggingReceiverBase : IDisposable
 
     /// <summary>
     /// Blocks until the queue is drained, which only happens if ProcessQueue is still running.
-    /// Otherwise this waits indefinitely.
+    /// Otherwise this returns without waiting.
     /// </summary>
     public virtual void Dispose(bool disposing)
     {
         if (disposing)
         {
-            while (!queue.IsEmpty)
+            while (!queue.IsEmpty && _processing)
             {
                 Thread.Sleep(100);
             }
