@@ -50,7 +50,19 @@ public class PipeReceiver : ILoggingTraceReceiver, IDisposable
             _clients.Add(worker);
             _outputLogger?.WriteLine("Pipe client connected");
 
-            new Thread(() => worker.Execute(token)).Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    worker.Execute(token);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+                catch (IOException)
+                {
+                }
+            }).Start();
         }
     }
 
