@@ -38,8 +38,8 @@ public class ProcessConfiguration : IProcessConfiguration
   public IList<LiveBlacklistConfiguration> LiveBlacklists { get; set; }
 
   /// <summary>
-  /// The provider is built once from the method and config current at that time. Later calls to
-  /// SetSamplingSettings do not rebuild it.
+  /// The provider is built from the method and config current at that time and cached. Calls to
+  /// SetSamplingSettings discard it, so the next call rebuilds it.
   /// </summary>
   public ISamplingSettingsProvider GetSamplingSettingsProvider()
   {
@@ -69,6 +69,7 @@ public class ProcessConfiguration : IProcessConfiguration
     SamplingMethod = samplingMethod;
     SamplingConfig = samplingConfig;
     SamplingOverrides = samplingOverrides;
+    _samplingSettingsProvider = null;
   }
 
   public void SetLiveBlacklists(IEnumerable<LiveBlacklistConfiguration> liveBlacklists)
