@@ -30,6 +30,7 @@ public class SamplingOverride : ISamplingOverride, ISamplingSettingsProvider
     if (Type == 0)
     {
       var typedOverride = DeserializeOverride<SamplingOverrideByUrl>();
+      if (typedOverride == null) return false;
       var overrideUrl = typedOverride.Url;
       // For a trace that is not HTTP, the URL is null and can only match an override whose URL is
       // also null.
@@ -41,6 +42,7 @@ public class SamplingOverride : ISamplingOverride, ISamplingSettingsProvider
       if (url != null) return false;
 
       var typedOverride = DeserializeOverride<SamplingOverrideByTraceName>();
+      if (typedOverride == null) return false;
       var traceName = typedOverride.TraceName;
       var primaryTraceName = trace.PrimaryTrace.DisplayName;
       return string.Equals(traceName, primaryTraceName, StringComparison.OrdinalIgnoreCase);
