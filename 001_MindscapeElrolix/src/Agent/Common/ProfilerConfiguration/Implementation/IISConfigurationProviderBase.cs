@@ -152,7 +152,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
           }
           else
           {
-            uriBuilder = new UriBuilder(binding.Protocol, binding.Host ?? "localhost", binding.EndPoint.Port);
+            uriBuilder = new UriBuilder(binding.Protocol, string.IsNullOrEmpty(binding.Host) ? "localhost" : binding.Host, binding.EndPoint.Port);
           }
 
           // IIS 7 sporadically duplicates its binding entries, so just weed out the duplicates here
