@@ -75,7 +75,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
             // Recorded only after every registry write has succeeded, so a throwing write leaves
             // the stored state unchanged.
-            AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.IISHost, configuration.Identifier, true);
+            AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.AspNet, configuration.Identifier, true);
 
             return true;
         }
@@ -101,7 +101,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             rootKey.DeleteValue(ProfilerStartupPeriodKeyName, false);
             rootKey.DeleteValue(ProfilerDebugLogLevelKeyName, false);
 
-            AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.IISHost, configuration.Identifier, false);
+            AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.AspNet, configuration.Identifier, false);
 
             return true;
         }
