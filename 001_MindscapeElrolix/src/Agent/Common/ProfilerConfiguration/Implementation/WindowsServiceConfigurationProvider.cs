@@ -161,8 +161,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
         public override bool Resume(IProfilerConfiguration configuration)
         {
-            // Resume uses the stored suspended flag, not the configuration object; the flag is not
-            // cleared here.
+            // Resume uses the stored suspended flag, not the configuration object; the flag is
+            // cleared once Enable succeeds.
             var wasSuspended = _agentSettingsStore.IsSuspended(APM.Messages.Binary.ProcessType.ExternalHost, configuration.Identifier);
             if (!wasSuspended)
             {
@@ -175,6 +175,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                 return false;
             }
 
+            _agentSettingsStore.SetSuspendedStatus(APM.Messages.Binary.ProcessType.ExternalHost, configuration.Identifier, false);
             return true;
         }
 
