@@ -104,9 +104,9 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration
 
         private string GetProfilerPathInAzure(DirectoryInfo profilerRootDirectory, Version agentVersion, bool debug, string bitness, bool lowOverheadMode)
         {
-            // Returned when no versioned folder qualifies, even though it is a directory path
-            // rather than a dll path and its existence is not checked.
-            var initialProfilerDllDirectory = Path.Combine(profilerRootDirectory.FullName, "Initial");
+            // Returned when no versioned folder qualifies, but only if the dll in "Initial" exists.
+            var initialProfilerDllFile = BuildProfilerDllFileInfo(Path.Combine(profilerRootDirectory.FullName, "Initial"), bitness, debug, lowOverheadMode);
+            var initialProfilerDllDirectory = initialProfilerDllFile.Exists ? initialProfilerDllFile.FullName : null;
 
             var highestProfilerVersion = new Version();
             foreach (var profilerDirectory in profilerRootDirectory.EnumerateDirectories())
