@@ -62,9 +62,9 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
                 return dictionary;
             }
 
-            // Entries without exactly one '=' are dropped, so "A=b=c" and "A" are both ignored.
+            // Entries are split at the first '=', so "A=b=c" keeps "b=c" as its value; "A" is ignored.
             var localKeys =
-                keyValuePairs.Select(s => s.Split(new[] {'='})).Where(s => s.Length == 2).ToList();
+                keyValuePairs.Select(s => s.Split(new[] {'='}, 2)).Where(s => s.Length == 2).ToList();
 
             foreach (var localKey in localKeys)
             {
