@@ -1,6 +1,7 @@
 using Mindscape.Elrolix.Agent.Common.Providers;
 using Elrolix.Agent.Common.Utilities;
 using Mindscape.Elrolix.APM.Messages.Binary;
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace Elrolix.Agent.Core.Services.Configuration.Impl;
@@ -51,8 +52,8 @@ public class IdentifierBasedDotNetCoreProcessConfigurationMapper : ITypeAwarePro
             }
             else
             {
-                // Names that once threw are skipped for good, so every later process with that
-                // name is never examined.
+                // Names that were once denied access are skipped for good, so every later process
+                // with that name is never examined.
                 if (_accessDeniedProcessList.Contains(process.ProcessName))
                 {
                     continue;
@@ -73,11 +74,14 @@ public class IdentifierBasedDotNetCoreProcessConfigurationMapper : ITypeAwarePro
                         }
                     }
                 }
-                catch (Exception)
+                catch (Win32Exception ex) when (ex.NativeErrorCode == 5)
                 {
-                    // Any failure counts here, not just access denial, and the name may be added
+                    // Only access denial counts here, and the name may be added
                     // more than once.
                     _accessDeniedProcessList.Add(process.ProcessName);
+                }
+                catch (Exception)
+                {
                 }
             }
         }
