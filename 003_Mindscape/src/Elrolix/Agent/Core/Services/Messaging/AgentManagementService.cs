@@ -516,9 +516,16 @@ namespace Elrolix.Agent.Core.Services.Messaging
                     
                 process.Start();
                 process.BeginOutputReadLine();
-                // The result of the wait is ignored; if the process is still running, the method
-                // returns anyway and disposes the handle.
-                process.WaitForExit(1000);
+                // If the process has exited, the output is drained before returning; if it is
+                // still running, output reading is stopped and the method disposes the handle.
+                if (process.WaitForExit(1000))
+                {
+                    process.WaitForExit();
+                }
+                else
+                {
+                    process.CancelOutputRead();
+                }
             }
         }
     }
