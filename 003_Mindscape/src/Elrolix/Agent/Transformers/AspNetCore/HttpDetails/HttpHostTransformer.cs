@@ -95,7 +95,7 @@ namespace Elrolix.Agent.Transformers.AspNetCore.HttpDetails
                 // SECOND BIG NOTE. This particular code behaves slightly different when consumed by something other than the native reverse proxy because all web browsers support Host xyz;
                 // This means accesses outside the context of an aspnetcore server uses it's own short circuit behaviours, see below. I've added a band aid fix to it that doesn't remove it in all cases
                 if (method.MethodInfo.MethodName == WellKnownHttpRelatedNames.HttpSys_GetKnowHeaderHelper_MethodName &&
-                    HostMatch.IsMatch(host))
+                    host != null && HostMatch.IsMatch(host))
                 {
                     details.Host = host;
                     return;
