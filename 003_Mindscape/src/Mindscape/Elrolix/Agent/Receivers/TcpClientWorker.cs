@@ -62,6 +62,8 @@ namespace Mindscape.Elrolix.Agent.Receivers
                         byte[] buffer = null;
                         var residualLength = 0;
                         var bufferOffset = 0;
+                        // Bytes of a split length prefix kept at the start of _receiveBuffer.
+                        var carryCount = 0;
 
                         while (isConnected && !_token.IsCancellationRequested)
                         {
@@ -76,7 +78,7 @@ namespace Mindscape.Elrolix.Agent.Receivers
                             // cancellation and keep-alives still run.
                             if (_client.Available > 0)
                             {
-                                readCount = clientStream.Read(_receiveBuffer, 0, BufferSize);
+                                readCount = clientStream.Read(_receiveBuffer, carryCount, BufferSize - carryCount);
                             }
 
                             if (readCount == 0)
@@ -92,7 +94,8 @@ namespace Mindscape.Elrolix.Agent.Receivers
                                 continue;
                             }
 
-                            int remainingBytes = readCount;
+                            int remainingBytes = readCount + carryCount;
+                            carryCount = 0;
                             var offset = 0;
 
                             while (remainingBytes > 0)
@@ -126,6 +129,14 @@ namespace Mindscape.Elrolix.Agent.Receivers
                                     {
                                         break;
                                     }
+                                }
+
+                                if (remainingBytes < 2)
+                                {
+                                    // Keep the partial length prefix for the next read
+                                    _receiveBuffer[0] = _receiveBuffer[offset];
+                                    carryCount = remainingBytes;
+                                    break;
                                 }
 
                                 // First 2 bytes indicate size so cast it up
