@@ -51,9 +51,9 @@ namespace Mindscape.Elrolix.Agent.Receivers
                 }
                 catch (ObjectDisposedException ex)
                 {
-                    // After a disposed socket, a fresh one is bound to the endpoint passed to this
-                    // call, which Receive above may have changed to the last sender's address.
-                    ConfigureClient(endpoint);
+                    // After a disposed socket, a fresh one is bound to the local listening endpoint
+                    // on the configured port.
+                    ConfigureClient(new IPEndPoint(IPAddress.Any, _port));
                 }
                 catch (Exception ex)
                 {
