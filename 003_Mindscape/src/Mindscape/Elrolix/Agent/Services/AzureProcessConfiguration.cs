@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using Mindscape.Elrolix.Agent.Common.Model;
 using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.APM.Messages.Binary;
@@ -29,11 +30,11 @@ namespace Mindscape.Elrolix.Agent.Services;
             // store.
             AgentSettingsStore.Reload();
 
-            // The first stored Framework or AspNetCoreWorker configuration is shared by every
+            // The first stored Framework or AspNetCoreWorker configuration is copied for every
             // process that misses the cache.
-            IProcessConfiguration configuration = AgentSettingsStore.GetAllConfigurations().FirstOrDefault(
+            IProcessConfiguration configuration = CopyOf(AgentSettingsStore.GetAllConfigurations().FirstOrDefault(
                 c => c.ProcessType == ProcessType.Framework ||
-                     c.ProcessType == ProcessType.AspNetCoreWorker);
+                     c.ProcessType == ProcessType.AspNetCoreWorker));
 
             if (configuration is null)
             {
@@ -50,8 +51,8 @@ namespace Mindscape.Elrolix.Agent.Services;
                 configuration = new ProcessConfiguration { ApiKey = apiKey };
             }
 
-            // This writes to the object from the store, so the shared configuration ends up with
-            // the type of the last process resolved.
+            // This writes to this process's own copy, so the store and other cached entries keep
+            // their types.
             configuration.ProcessType = GetProcessTypeById(processId);
 
             // If another thread cached this id first, its entry is kept, and the lookup below
@@ -74,5 +75,15 @@ namespace Mindscape.Elrolix.Agent.Services;
             }
 
             base.SetProfilerProcessInfo(processId, azureProcessType, apiKey, runtimeDetails);
+        }
+
+        private static readonly MethodInfo MemberwiseCloneMethod =
+            typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static IProcessConfiguration CopyOf(IProcessConfiguration configuration)
+        {
+            return configuration is null
+                ? null
+                : (IProcessConfiguration)MemberwiseCloneMethod.Invoke(configuration, null);
         }
     }
