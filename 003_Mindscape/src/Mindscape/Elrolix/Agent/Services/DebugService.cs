@@ -91,6 +91,10 @@ namespace Mindscape.Elrolix.Agent.Services;
                 catch (HttpListenerException)
                 {
                 }
+                catch (AggregateException)
+                {
+                    // The pending accept fails when the listener is stopped under it.
+                }
 
                 // The short pause keeps the loop from spinning when the listener keeps throwing.
                 Thread.Sleep(10);
