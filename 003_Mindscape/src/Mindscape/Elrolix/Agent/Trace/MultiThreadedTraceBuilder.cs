@@ -127,7 +127,7 @@ namespace Mindscape.Elrolix.Agent.Trace
                 var currentKey = Math.Min(0, _currentTraces.Min(t => t.Key)) - 1;
 
                 _currentTraces[currentKey] = currentTrace;
-                _currentTraces[command.ThreadId] = (ITraceDetails)CreateDetailInstance(command.ThreadId, currentTrace.SequenceNo + 1, null);
+                _currentTraces[command.ThreadId] = (ITraceDetails)CreateDetailInstance(command.ThreadId, Interlocked.Increment(ref _sequenceNo), null);
                 currentTrace = _currentTraces[command.ThreadId];
             }
 
@@ -285,9 +285,13 @@ namespace Mindscape.Elrolix.Agent.Trace
                 httpTrace.ExternalCalls.AddRange(currentTrace.ExternalCalls);
                 httpTrace.Exceptions.AddRange(currentTrace.Exceptions);
 
-                // The copy replaces the original for this thread. If the original was the root,
-                // _rootTrace still points to the old object.
+                // The copy replaces the original for this thread, and also as the root if the
+                // original was the root.
                 _currentTraces[command.ThreadId] = httpTrace;
+                if (_rootTrace == currentTrace)
+                {
+                    _rootTrace = httpTrace;
+                }
                 httpTraceDetails = _currentTraces[command.ThreadId] as HttpTraceDetails;
             }
             UpdateHttpInformation(httpTraceDetails, command);
@@ -448,22 +452,21 @@ namespace Mindscape.Elrolix.Agent.Trace
 
             // Every live trace is turned into a ghost before completion, so work still running
             // after the termination goes into the replacements.
-            var replacementTraces = _currentTraces.Values
-                .Where(trace => trace != null)
-                .Select(trace => TerminateAndConvertToGhost(trace, terminationReason, timestamp))
+            var replacementTraces = _currentTraces
+                .Where(kvp => kvp.Value != null)
+                .Select(kvp => new { kvp.Key, IsRoot = kvp.Value == _rootTrace, Trace = TerminateAndConvertToGhost(kvp.Value, terminationReason, timestamp) })
                 .ToArray();
 
             FinalizeAll();
 
-            foreach (ITraceDetails replacement in replacementTraces)
+            foreach (var replacement in replacementTraces)
             {
-                // Replacements are keyed by their own thread id, so traces kept under negative
-                // keys move back to their thread id.
-                _currentTraces[replacement.ThreadId] = replacement;
+                // Replacements are kept under the key of the trace they replace.
+                _currentTraces[replacement.Key] = replacement.Trace;
 
-                if (rootTraceThreadId == replacement.ThreadId)
+                if (replacement.IsRoot && rootTraceThreadId == replacement.Trace.ThreadId)
                 {
-                    _rootTrace = replacement;
+                    _rootTrace = replacement.Trace;
                 }
             }
 
