@@ -54,8 +54,11 @@ public class PostProcessingStateMediator : IPostProcessingStateMediator
     {
         try
         {
-            EnsureBundleInitialized(bundleKey);
-            return _entries[bundleKey].Get<T>(name);
+            lock (_lock)
+            {
+                EnsureBundleInitialized(bundleKey);
+                return _entries[bundleKey].Get<T>(name);
+            }
         }
         catch (System.NullReferenceException)
         {
@@ -65,38 +68,34 @@ public class PostProcessingStateMediator : IPostProcessingStateMediator
 
     public void Set<T>(string bundleKey, string name, T value)
     {
-        EnsureBundleInitialized(bundleKey);
-        _entries[bundleKey].Set(name, value);
+        lock (_lock)
+        {
+            EnsureBundleInitialized(bundleKey);
+            _entries[bundleKey].Set(name, value);
+        }
     }
 
     public void Clear(string bundleKey)
     {
-        // The check outside the lock skips locking when there is nothing to remove; it is repeated
-        // inside the lock.
-        if (_entries.ContainsKey(bundleKey))
+        // The check and the removal are both made under the lock.
+        lock (_lock)
         {
-            lock (_lock)
+            if (_entries.ContainsKey(bundleKey))
             {
-                if (_entries.ContainsKey(bundleKey))
-                {
-                    _entries.Remove(bundleKey);
-                }
+                _entries.Remove(bundleKey);
             }
         }
     }
 
     private void EnsureBundleInitialized(string bundleKey)
     {
-        // Adding is done under the lock with a second check so two callers do not both add the
+        // The check and the add are both done under the lock so two callers do not both add the
         // same key.
-        if (!_entries.ContainsKey(bundleKey))
+        lock (_lock)
         {
-            lock (_lock)
+            if (!_entries.ContainsKey(bundleKey))
             {
-                if (!_entries.ContainsKey(bundleKey))
-                {
-                    _entries.Add(bundleKey, new PostProcessingStateMediatorEntry(bundleKey));
-                }
+                _entries.Add(bundleKey, new PostProcessingStateMediatorEntry(bundleKey));
             }
         }
     }
