@@ -242,16 +242,15 @@ public class AsyncCorrelationManager : IAsyncCorrelationManager
                     }
                     else
                     {
-                        lock (_lock)
-                        {
-                            CurrentExecutionFlows.Add(newFlow);
-                            addedPendingFlow = true;
-                        }
-
                         // The handler is attached only to flows left pending, so completing one
                         // removes it from CurrentExecutionFlows and reports it. A flow solved
                         // immediately is reported directly.
-                        newFlow.OnCompleted += Flow_OnCompleted;
+                        lock (_lock)
+                        {
+                            newFlow.OnCompleted += Flow_OnCompleted;
+                            CurrentExecutionFlows.Add(newFlow);
+                            addedPendingFlow = true;
+                        }
                     }
                 }
                 catch (ThreadAbortException)
@@ -593,8 +592,7 @@ public class AsyncCorrelationManager : IAsyncCorrelationManager
         }
 
         CurrentExecutionFlows.RemoveAll(flow => flow.ProcessId == processId &&
-                                                   (flow.Origin.OperationId == 0 ||
-                                                    flow.Origin.OperationIdConflict));
+                                                   ShouldDiscardFragment(flow.Origin, true));
 
         List<CorrelationFragment> processFragments;
         if (!_fragmentsByProcessId.TryGetValue(processId, out processFragments))
