@@ -733,7 +733,7 @@ public class ExecutionFlowBundleWriter : IExecutionFlowBundleWriter
                     if (FramesOverlap(blockingWindowStart, blockingWindowEnd, methodCall))
                     {
                         // We're a completion for the previous async function call, remove the sleep calls.
-                        for (int j = ourIndex; j <= lastSleepOrdinal; j++)
+                        for (int j = ourIndex; j <= lastSleepOrdinal; lastSleepOrdinal--)
                         {
                             // The bound is rechecked because removals shrink the siblings list
                             // while the loop runs.
@@ -771,8 +771,8 @@ public class ExecutionFlowBundleWriter : IExecutionFlowBundleWriter
 
 
                             // siblings[j] is read after removals earlier in this loop. Each
-                            // removal shifts later entries down, so successive indices can skip
-                            // sleeps in the run.
+                            // removal shifts later entries down, so the next sleep in the run
+                            // always sits at the same index.
                             ProfiledCall removalCandidate = siblings[j];
 
                             parentRelationshipMap[removalCandidate.ParentId].Remove(removalCandidate);
