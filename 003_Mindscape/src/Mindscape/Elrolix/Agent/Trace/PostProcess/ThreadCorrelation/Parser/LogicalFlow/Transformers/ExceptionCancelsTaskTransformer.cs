@@ -31,16 +31,16 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.Parser.Log
             ParsedFrame next = root.GetExecutionPathFrame(index + 1);
 
             // The completion is only folded away when it is a sibling of the exception. Its
-            // children are appended at the end of the shared parent, not where the completion used
-            // to be.
+            // children take the place in the shared parent where the completion used to be.
             if (next.Action == FrameAction.CompletesTask && next.Parent == frame.Parent)
             {
                 if (next.ChildCount > 0)
                 {
+                    int position = next.Parent.Children.IndexOf(next);
                     foreach (ParsedFrame child in next.Children)
                     {
                         child.Parent = next.Parent;
-                        next.Parent.Children.Add(child);
+                        next.Parent.Children.Insert(position++, child);
                     }
                 }
 
