@@ -70,9 +70,9 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.V2.Filters
 
                             if (method1 != null && method1.FullName == "System.Threading.ExecutionContext::Run")
                             {
-                                // If Run had no child here, First() would throw. In a three-call
+                                // If Run had no child here, FirstOrDefault() yields null. In a three-call
                                 // chain the third call is expected to hang under Run.
-                                var executionContextRunInternal = bundle.PrimaryTrace.GetChildrenByParentId(executionContextRun.Id).First() as ProfiledMethodCall;
+                                var executionContextRunInternal = bundle.PrimaryTrace.GetChildrenByParentId(executionContextRun.Id).FirstOrDefault() as ProfiledMethodCall;
 
                                 if (executionContextRunInternal != null)
                                 {
@@ -106,7 +106,7 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.V2.Filters
 
                             if (method1 != null && method1.FullName == "System.Threading.ExecutionContext::RunInternal")
                             {
-                                var taskCompletionSourceTrySetResult = bundle.PrimaryTrace.GetChildrenByParentId(executionContextRunInternal.Id).First() as ProfiledMethodCall;
+                                var taskCompletionSourceTrySetResult = bundle.PrimaryTrace.GetChildrenByParentId(executionContextRunInternal.Id).FirstOrDefault() as ProfiledMethodCall;
 
                                 if (taskCompletionSourceTrySetResult != null)
                                 {
@@ -117,7 +117,7 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.V2.Filters
                                         // The generic TaskCompletionSource is matched by its
                                         // metadata name with the `1 arity suffix, so a non-generic
                                         // name would not match.
-                                        var taskFinishContinuations = bundle.PrimaryTrace.GetChildrenByParentId(taskCompletionSourceTrySetResult.Id).First() as ProfiledMethodCall;
+                                        var taskFinishContinuations = bundle.PrimaryTrace.GetChildrenByParentId(taskCompletionSourceTrySetResult.Id).FirstOrDefault() as ProfiledMethodCall;
 
                                         if (taskFinishContinuations != null)
                                         {
