@@ -146,6 +146,21 @@ public class TraceManagerTests
     }
 
     [Fact]
+    public void AMethodReportedAfterItsFirstCallIsStillNamedInTheTrace()
+    {
+        var manager = CreateManager();
+        byte[] Begin() => new CommandBytes(CommandType.BEGIN_CALL, 9, 1).I32(10).U64(1).U64(0).U16(0).Bytes();
+        byte[] End() => new CommandBytes(CommandType.END_CALL, 9, 1, 2000).I32(10).U8(0).Bytes();
+
+        Feed(manager, new CommandBytes(CommandType.PROCESS_START, 9).Bytes(),
+            new CommandBytes(CommandType.PROCESS_TYPE, 9).Str(".NET CORE 8.0.1").Str("DOTNET_CORE").Str("key").Bytes(),
+            Begin(), new CommandBytes(CommandType.SET_INFO, 9, 1).I32(10).Str("Shop.Worker").Str("Run").Bytes(), Begin(), End(), End());
+
+        var trace = Assert.Single(_delivered.Delivered).PrimaryTrace;
+        Assert.Equal("Shop.Worker::Run", Assert.Single(trace.Methods).FullName);
+    }
+
+    [Fact]
     public void TracesOverTheCallCountOrDurationLimitAreTerminated()
     {
         var manager = CreateManager(new NameValueCollection { ["MaximumTraceCallCount"] = "2", ["MaximumTraceDurationMinutes"] = "10" });

@@ -3,8 +3,7 @@ using Mindscape.Elrolix.APM.Messages.Binary;
 namespace Mindscape.Elrolix.Agent.Model.Binary;
 
 /// <summary>
-/// A trace builder's methods by function id. A function id may be held with no method info, to
-/// remember that the method cache had none.
+/// A trace builder's methods by function id.
 /// </summary>
 public class BuilderMethodInfoIndex
 {

@@ -83,7 +83,8 @@ public abstract class TraceBuilderBase<T> : ITraceBuilder where T : TraceDetails
 
     /// <summary>
     /// A function id missing from the local index is filled from the shared cache, if one is
-    /// attached. A null result is stored too, so the method still reaches Apply as null.
+    /// attached. A null result is not stored, so the method still reaches Apply as null and a later
+    /// method info command can still register it.
     /// </summary>
     public void Append(BeginCallCommand command)
     {
@@ -93,7 +94,10 @@ public abstract class TraceBuilderBase<T> : ITraceBuilder where T : TraceDetails
         if (methodInfo == null && _methodCache != null)
         {
             methodInfo = _methodCache.GetById(command.FunctionId);
-            _methods[command.FunctionId] = methodInfo;
+            if (methodInfo != null)
+            {
+                _methods[command.FunctionId] = methodInfo;
+            }
         }
 
         Apply(command, methodInfo);
