@@ -146,6 +146,22 @@ public class TraceManagerTests
     }
 
     [Fact]
+    public void AFrequencyUpdateReachesOnlyTheTracesOfItsOwnProcess()
+    {
+        var manager = CreateManager();
+        byte[] Type(int process) => new CommandBytes(CommandType.PROCESS_TYPE, process).Str(".NET CORE 8.0.1").Str("DOTNET_CORE").Str("key").Bytes();
+        byte[] Frequency(int process, ulong ticks) => new CommandBytes(CommandType.PROCESS_FREQUENCY, process, 1).U64(ticks).Bytes();
+        byte[] Begin(int process) => new CommandBytes(CommandType.BEGIN_CALL, process, 1).I32(10).U64(1).U64(0).U16(0).Bytes();
+        byte[] End(int process) => new CommandBytes(CommandType.END_CALL, process, 1, 2000).I32(10).U8(0).Bytes();
+
+        Feed(manager, Type(8), Type(9), Frequency(8, 1_000_000), Frequency(9, 1_000_000), Begin(8), Begin(9),
+            Frequency(9, 4_000_000), End(8), End(9));
+
+        Assert.Equal(new[] { (8, 1_000_000L), (9, 4_000_000L) },
+            _delivered.Delivered.Select(b => (b.ProcessId, (long)b.PrimaryTrace.Frequency)).OrderBy(t => t.ProcessId));
+    }
+
+    [Fact]
     public void AMethodReportedAfterItsFirstCallIsStillNamedInTheTrace()
     {
         var manager = CreateManager();

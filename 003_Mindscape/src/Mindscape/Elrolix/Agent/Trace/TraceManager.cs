@@ -1235,7 +1235,7 @@ namespace Mindscape.Elrolix.Agent.Trace
 
         /// <summary>
         /// A frequency change updates the process context and then every current trace in every
-        /// active builder, including builders of other processes.
+        /// active builder of that process.
         /// </summary>
         private void HandleProcessFrequencyCmd(ICommand call)
         {
@@ -1256,6 +1256,10 @@ namespace Mindscape.Elrolix.Agent.Trace
                     }
                     foreach (var b in activeBuilders)
                     {
+                        if (b.Value == null || b.Value.ProcessId != call.ProcessId)
+                        {
+                            continue;
+                        }
                         foreach (var t in b.Value.CurrentTraces)
                         {
                             if (t != null)
