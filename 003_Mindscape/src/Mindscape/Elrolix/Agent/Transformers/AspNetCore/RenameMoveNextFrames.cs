@@ -19,14 +19,24 @@ namespace Mindscape.Elrolix.Agent.Transformers.AspNetCore
             {
                 var nestedClass = method.MethodInfo;
 
-                // A state-machine class such as "Outer+<Run>d__5" splits into "Outer", "Run",
-                // "d__5"; the first two become class and method.
+                // A state-machine class such as "Outer+<Run>d__5" splits at the last "+<" into the
+                // class "Outer" and the method "Run"; nested outer classes stay in the class name.
                 var parts = nestedClass.ClassName.Split(ClassSeparators, StringSplitOptions.RemoveEmptyEntries);
                 // Names with fewer than two parts are left unchanged.
                 if (parts.Length >= 2)
                 {
-                    nestedClass.ClassName = parts[0];
-                    nestedClass.MethodName = parts[1];
+                    var split = nestedClass.ClassName.LastIndexOf("+<", StringComparison.Ordinal);
+                    var tail = split > 0 ? nestedClass.ClassName.Substring(split + 2).Split(ClassSeparators, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                    if (tail.Length > 0)
+                    {
+                        nestedClass.ClassName = nestedClass.ClassName.Substring(0, split);
+                        nestedClass.MethodName = tail[0];
+                    }
+                    else
+                    {
+                        nestedClass.ClassName = parts[0];
+                        nestedClass.MethodName = parts[1];
+                    }
                 }
             }
         }
