@@ -57,7 +57,7 @@ internal class OracleExtractConnectionString : IExtractConnectionString
     
     /// <summary>
     /// Setter calls are checked before constructor calls, and the first command call with a
-    /// connection argument decides the result.
+    /// usable connection id decides the result.
     /// </summary>
     private ulong? GetConnInstanceId(IEnumerable<MethodPair> callsByInstanceId, List<ProfiledQueryInfo> allQueryInfos, ITransformerContext context, string commandClassName, string connectionClassName)
     {
@@ -73,13 +73,20 @@ internal class OracleExtractConnectionString : IExtractConnectionString
 
             if (connArg != null)
             {
-                // A single ulong value is used as is; otherwise an int is required.
+                // A single ulong value is used as is; otherwise a long or an int is required.
                 if (connArg.Values.OfType<ulong>().Count() == 1)
                 {
                     return connArg.Values.OfType<ulong>().FirstOrDefault();
                 }
-                // First() throws when no int value is present.
-                return (ulong) connArg.Values.OfType<int>().First();
+                if (connArg.Values.OfType<long>().Count() == 1)
+                {
+                    return (ulong?) connArg.Values.OfType<long>().FirstOrDefault();
+                }
+                // Without an int value, the next call is tried.
+                if (connArg.Values.OfType<int>().Any())
+                {
+                    return (ulong) connArg.Values.OfType<int>().First();
+                }
             }
         }
 
@@ -99,7 +106,10 @@ internal class OracleExtractConnectionString : IExtractConnectionString
                 {
                     return (ulong?) conn.Values.OfType<long>().FirstOrDefault();
                 }
-                return (ulong) conn.Values.OfType<int>().First();
+                if (conn.Values.OfType<int>().Any())
+                {
+                    return (ulong) conn.Values.OfType<int>().First();
+                }
             }
         }
 
