@@ -52,7 +52,7 @@ public class SeperateConcurrentActivity : ITraceTransformer
                 var call = delayCalls[i].Call;
 
                 // A delay already lifted is not used as the anchor for further comparisons.
-                if (!processedCalls.Contains(call))
+                if (map != null && !processedCalls.Contains(call))
                 {
                     for (var j = i + 1; j < delayCalls.Count; j++)
                     {
