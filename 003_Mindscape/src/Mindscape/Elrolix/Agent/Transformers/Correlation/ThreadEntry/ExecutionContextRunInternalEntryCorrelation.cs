@@ -17,10 +17,9 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
       if (method.Call == null)
         return;
       MethodPair root = this.GetRoot(method, context);
-      // A null root means a parent id could not be resolved, and it is treated as an error rather
-      // than skipped.
+      // A null root means a parent id could not be resolved, and the call is skipped.
       if (root == null)
-        throw new InvalidOperationException("Root method is null");
+        return;
       this.CorrelateByRunInternal(method, context, root.Call);
     }
 
