@@ -12,6 +12,8 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
     {
       // The continuation needs at least one sibling besides itself for an ExecuteEntry sibling to
       // exist.
+      if (method.Call == null)
+        return;
       System.Collections.Generic.List<MethodPair> list = context.GetByParentId(((ProfiledCall) method.Call).ParentId);
       if (list == null || list.Count < 2)
         return;
