@@ -33,8 +33,12 @@ namespace Mindscape.Elrolix.Agent.Transformers.Fillers
 
 			var endTimestamp = context.ProcessingContext.Bundle.PrimaryTrace.EntryPoint.Timestamp + context.ProcessingContext.Bundle.PrimaryTrace.EntryPoint.Duration;
 
-			// The result is negative if the call started after the primary entry point ended.
-			method.Call.Duration = endTimestamp - method.Call.Timestamp;
+			// The result is not positive if the call started after the primary entry point ended, so it is kept at zero.
+			var duration = endTimestamp - method.Call.Timestamp;
+			if (duration > 0)
+			{
+				method.Call.Duration = duration;
+			}
 		}
 	}
 }
