@@ -169,7 +169,7 @@ public class ExtractDruidQueries : ITraceTransformer
                 candidate.Call.InstanceId == optionsId &&
                 candidate.Call.Timestamp <= requesterConstructor.Call.Timestamp)
             .OrderByDescending(candidate => candidate.Call.Timestamp)
-            .Select(candidate => GetArgument(candidate, "connectionUrl"))
+            .Select(candidate => GetArgument(candidate, "value"))
             .FirstOrDefault(value => !string.IsNullOrEmpty(value));
     }
 
