@@ -422,7 +422,7 @@ namespace Mindscape.Elrolix.Agent.Transformers.Services
         {
             // Only the first argument with this name and a non-null first value is used. The
             // result is null when there is none.
-            var argument = method.Call.Arguments?.FirstOrDefault(argument =>
+            var argument = method?.Call.Arguments?.FirstOrDefault(argument =>
                 argument.Name == name &&
                 argument.Values.Count > 0 &&
                 argument.Values[0] != null);
