@@ -598,12 +598,12 @@ namespace Mindscape.Elrolix.Agent.Transformers.Services
 
                 // SortedSet
                 case "SortAndStore":
-                case "SortedSetAdd":
-                case "Sort": return StackExchangeRedisCommand.ZADD;
+                case "Sort": return StackExchangeRedisCommand.SORT;
+                case "SortedSetAdd": return StackExchangeRedisCommand.ZADD;
                 case "SortedSetIncrement":
                 case "SortedSetDecrement": return StackExchangeRedisCommand.ZINCRBY;
                 case "SortedSetRangeByRank": return StackExchangeRedisCommand.ZRANGE;
-                case "SortedSetRangeByRankWithScores": return StackExchangeRedisCommand.ZRANGEBYSCORE;
+                case "SortedSetRangeByRankWithScores": return StackExchangeRedisCommand.ZRANGE;
                 case "SortedSetRank": return StackExchangeRedisCommand.ZRANK;
                 case "SortedSetRemove": return StackExchangeRedisCommand.ZREM;
                 case "SortedSetRemoveRangeByRank": return StackExchangeRedisCommand.ZREMRANGEBYRANK;
