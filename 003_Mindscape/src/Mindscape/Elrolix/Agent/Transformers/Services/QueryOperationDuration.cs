@@ -47,12 +47,21 @@ namespace Mindscape.Elrolix.Agent.Transformers.Services
 			}
 
 			var stateMachineClassPrefix = $"{operation.MethodInfo.ClassName}+<{methodName}>";
-			// Only MoveNext frames that start at or after the operation are taken, so earlier runs
-			// of the same state machine class are not counted.
+			// Only MoveNext frames that start at or after the operation, and before the next call of
+			// the same method, are taken, so other runs of the same state machine class are not counted.
+			var nextInvocationStart = context.GetAllReadOnly()
+				.Where(candidate =>
+					candidate.Call.Timestamp > operation.Call.Timestamp &&
+					candidate.MethodInfo.ClassName == operation.MethodInfo.ClassName &&
+					candidate.MethodInfo.MethodName == operation.MethodInfo.MethodName)
+				.Select(candidate => candidate.Call.Timestamp)
+				.DefaultIfEmpty(long.MaxValue)
+				.Min();
 			var stateMachineMethods = context.GetAllReadOnly()
 				.Where(candidate =>
 					candidate.IsAsyncMoveNext() &&
 					candidate.Call.Timestamp >= operation.Call.Timestamp &&
+					candidate.Call.Timestamp < nextInvocationStart &&
 					candidate.MethodInfo.ClassName.StartsWith(stateMachineClassPrefix, StringComparison.Ordinal));
 
 			foreach (var stateMachineMethod in stateMachineMethods)
