@@ -10,10 +10,10 @@ namespace Mindscape.Elrolix.Agent.Transformers.Correlation.ThreadEntry
 
     public override void Transform(MethodPair method, ITransformerContext context)
     {
-      // The continuation needs at least one sibling besides itself for an ExecuteEntry sibling to
-      // exist.
       if (method.Call == null)
         return;
+      // The continuation needs at least one sibling besides itself for an ExecuteEntry sibling to
+      // exist.
       System.Collections.Generic.List<MethodPair> list = context.GetByParentId(((ProfiledCall) method.Call).ParentId);
       if (list == null || list.Count < 2)
         return;
