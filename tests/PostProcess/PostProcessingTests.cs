@@ -175,4 +175,28 @@ public class PostProcessingTests
         var names = written.PrimaryTrace.Calls.OfType<ProfiledMethodCall>().Select(c => written.PrimaryTrace.FindMethodInfo(c.FunctionId).FullName).ToList();
         Assert.Contains("Shop.Api::SaveOrder", names);
     }
+
+    [Fact]
+    public void AnEnqueueFollowedByItsCompletingFrameIsWrappedByItInTheV2Flow()
+    {
+        var trace = new TraceDetails(14, 1, 1, "key") { RuntimeDetails = new DotNetCoreRuntimeDetails { RuntimeVersion = new Version(8, 0) } };
+        ParsedFrame Frame(ParsedFrame? parent, FrameAction action)
+        {
+            var call = Call(trace, parent?.Call, "Shop.Api", action.ToString(), 0, 1);
+            var frame = new ParsedFrame(trace, call, trace.FindMethodInfo(call.FunctionId)) { Action = action, Parent = parent };
+            parent?.Children.Add(frame);
+            return frame;
+        }
+        var root = Frame(null, FrameAction.CodeExecution);
+        Frame(root, FrameAction.CodeExecution);
+        var enqueue = Frame(root, FrameAction.EnqueueTaskToThreadPool);
+        var completes = Frame(root, FrameAction.CompletesTask);
+        Frame(completes, FrameAction.PushContinuation).TaskInstanceId = 42;
+
+        var flow = Assert.Single(LogicalFlowBuilder.BuildFromCallTree(root));
+
+        Assert.Equal(new[] { FrameAction.CodeExecution, FrameAction.CompletesTask }, flow.Children.Select(c => c.Action));
+        Assert.Same(enqueue, Assert.Single(completes.Children));
+        Assert.Equal(42, enqueue.ContinuationTaskId);
+    }
 }

@@ -198,4 +198,38 @@ public class TraceManagerTests
         Assert.Equal(new[] { (1, TerminationReason.InvalidRequest), (2, TerminationReason.OverflowError) },
             Terminated().Select(t => (t.ThreadId, t.TerminationReason)));
     }
+
+    [Fact]
+    public void AnHttpRequestOfAMultiThreadedProcessIsDeliveredWhenItsEntryCallEnds()
+    {
+        var manager = CreateManager();
+        byte[] Begin(int function) => new CommandBytes(CommandType.BEGIN_CALL, 9, 1).I32(function).U64(1).U64(0).U16(0).Bytes();
+        byte[] End(int function) => new CommandBytes(CommandType.END_CALL, 9, 1, 2000).I32(function).U8(0).Bytes();
+        byte[] Info(int function, string name) => new CommandBytes(CommandType.SET_INFO, 9, 1).I32(function).Str("Shop.Api").Str(name).Bytes();
+
+        Feed(manager, new CommandBytes(CommandType.PROCESS_START, 9).Bytes(), new CommandBytes(CommandType.PROCESS_TYPE, 9).Str(".NET 4.8").Str("STANDALONE").Str("key").Bytes(),
+            Info(10, "Handle"), Info(11, "Load"), Begin(10), Begin(11), End(11),
+            new CommandBytes(CommandType.HTTP_INCOMING_REQUEST_INFORMATION, 9, 1, 1900).I64(900).I32(200).Str("GET").Str("/orders").Bytes(),
+            End(10));
+
+        var trace = Assert.IsType<HttpTraceDetails>(Assert.Single(_delivered.Delivered).PrimaryTrace);
+        Assert.Equal(("/orders", 2, true), (trace.Url, trace.Calls.Count, trace.Finalized));
+    }
+
+    [Fact]
+    public void ALongRunningThreadBehindAFinishedOneIsTerminated()
+    {
+        var manager = CreateManager(new NameValueCollection { ["MaximumTraceCallCount"] = "2" });
+        byte[] Begin(int thread) => new CommandBytes(CommandType.BEGIN_CALL, 9, thread).I32(10).U64(1).U64(0).U16(0).Bytes();
+        // Thread 1 finishes; thread 2, behind it in the process's one builder, goes past the limit.
+        Feed(manager, new CommandBytes(CommandType.PROCESS_START, 9).Bytes(), new CommandBytes(CommandType.PROCESS_TYPE, 9).Str(".NET 4.8").Str("STANDALONE").Str("key").Bytes(),
+            new CommandBytes(CommandType.SET_INFO, 9, 1).I32(10).Str("Shop.Jobs").Str("Run").Bytes(),
+            Begin(1), Begin(2), new CommandBytes(CommandType.END_CALL, 9, 1, 2000).I32(10).U8(0).Bytes(), Begin(2), Begin(2));
+        Assert.Empty(_delivered.Delivered);
+
+        manager.TerminateLongRunningTraces();
+
+        var bundle = Assert.Single(_delivered.Delivered);
+        Assert.Equal(TerminationReason.InvalidRequest, bundle.ThreadTraces.Single(t => t.ThreadId == 2).TerminationReason);
+    }
 }

@@ -50,10 +50,8 @@ public class AccumulatingTokenBucket
             {
                 if (_dateProvider.UtcNow >= _nextReset)
                 {
-                    // Increments from other threads between this read and the zeroing are lost
-                    // from both windows.
-                    prevWindowCount = _count;
-                    _count = 0;
+                    // Read and zeroed in one step, so no increment from another thread is lost.
+                    prevWindowCount = Interlocked.Exchange(ref _count, 0);
                     // The next window starts from the moment of reset, not the previous boundary,
                     // so windows drift after idle periods.
                     _nextReset = _dateProvider.UtcNow.Add(_resetInterval);

@@ -42,9 +42,16 @@ namespace Mindscape.Elrolix.Agent.Common
 
                 commandLineProcess.Start();
                 commandLineProcess.BeginOutputReadLine();
-                // Waits at most one second; if ps is slower, commandLine may still be empty and
-                // null is returned.
-                commandLineProcess.WaitForExit(1000);
+                // Waits at most one second; if ps has exited, its output is drained first. If ps
+                // is slower, reading stops, commandLine may still be empty and null is returned.
+                if (commandLineProcess.WaitForExit(1000))
+                {
+                    commandLineProcess.WaitForExit();
+                }
+                else
+                {
+                    commandLineProcess.CancelOutputRead();
+                }
             }
 
             return ParseCommandLineForProcessName(commandLine);

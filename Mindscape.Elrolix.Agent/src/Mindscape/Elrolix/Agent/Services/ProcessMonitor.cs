@@ -253,11 +253,9 @@ namespace Mindscape.Elrolix.Agent.Services
         public override IProcessConfiguration GetConfigurationForProcess(int processId)
         {
             // If we already know which configuration applies, return it
-            if (_processConfigurationByProcessId.ContainsKey(processId))
+            if (_processConfigurationByProcessId.TryGetValue(processId, out var knownConfiguration))
             {
-                // The key can be removed by a concurrent refresh between ContainsKey and the
-                // indexer, which would then throw KeyNotFoundException.
-                return _processConfigurationByProcessId[processId];
+                return knownConfiguration;
             }
 
             // If not, check if it might not have been a process we started before
@@ -295,9 +293,9 @@ namespace Mindscape.Elrolix.Agent.Services
                             break;
                     }
 
-                    if (_processConfigurationByProcessId.ContainsKey(processId))
+                    if (_processConfigurationByProcessId.TryGetValue(processId, out var refreshedConfiguration))
                     {
-                        return _processConfigurationByProcessId[processId];
+                        return refreshedConfiguration;
                     }
 
                     // Standalone configurations are looked up by process name. A hit is cached

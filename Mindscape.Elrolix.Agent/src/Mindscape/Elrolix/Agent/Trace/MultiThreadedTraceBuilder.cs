@@ -267,7 +267,7 @@ namespace Mindscape.Elrolix.Agent.Trace
             }
 
             // A plain trace is rebuilt as an HTTP trace that keeps its calls, methods, queries,
-            // external calls and exceptions. The call stack is not copied over.
+            // external calls, exceptions and open calls.
             HttpTraceDetails httpTraceDetails = currentTrace as HttpTraceDetails;
             if (httpTraceDetails == null)
             {
@@ -284,6 +284,11 @@ namespace Mindscape.Elrolix.Agent.Trace
                 httpTrace.Queries.AddRange(currentTrace.Queries);
                 httpTrace.ExternalCalls.AddRange(currentTrace.ExternalCalls);
                 httpTrace.Exceptions.AddRange(currentTrace.Exceptions);
+                var openCalls = ((TraceDetails)currentTrace).CopyCallStack();
+                for (var i = openCalls.Count - 1; i >= 0; i--)
+                {
+                    httpTrace.Push(openCalls[i]);
+                }
 
                 // The copy replaces the original for this thread, and also as the root if the
                 // original was the root.

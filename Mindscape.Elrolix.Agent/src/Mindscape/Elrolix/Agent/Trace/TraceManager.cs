@@ -1290,8 +1290,7 @@ namespace Mindscape.Elrolix.Agent.Trace
 
         /// <summary>
         /// Checks every live trace against each limit filter. At most one trace per builder is
-        /// terminated per filter in each pass, and scanning a builder's traces for a filter stops
-        /// at the first null or finalized trace.
+        /// terminated per filter in each pass; null and finalized traces are skipped.
         /// </summary>
         internal void TerminateLongRunningTraces()
         {
@@ -1311,7 +1310,7 @@ namespace Mindscape.Elrolix.Agent.Trace
                     foreach (var trace in traces)
                     {
                         if (trace == null || trace.Finalized)
-                            break;
+                            continue;
 
                         var filterResult = f.Accept(trace);
 
@@ -1388,8 +1387,8 @@ namespace Mindscape.Elrolix.Agent.Trace
                 if (string.IsNullOrEmpty(dumpFolderPath))
                 {
                     // With no folder given, a random temp folder name is used with every '.'
-                    // removed from the path.
-                    dumpFolderPath = Path.Combine(Path.GetTempPath(), Path.ChangeExtension(Path.GetRandomFileName(), string.Empty)).Replace(".", string.Empty);
+                    // removed from the name.
+                    dumpFolderPath = Path.Combine(Path.GetTempPath(), Path.ChangeExtension(Path.GetRandomFileName(), string.Empty).Replace(".", string.Empty));
                 }
 
                 if (!Directory.Exists(dumpFolderPath))

@@ -34,7 +34,9 @@ public class MarkKnownLibraries : ITraceTransformer
                 return className == "Dapper.SqlMapper" ||
                        className.StartsWith("DeviceDetectorNET.", StringComparison.Ordinal);
             case 'E':
-                return className.StartsWith("EFCore.", StringComparison.Ordinal);
+                return className.StartsWith("EFCore.", StringComparison.Ordinal) ||
+                       className.StartsWith("Elrolix.Druid4Net.", StringComparison.Ordinal) ||
+                       className.StartsWith("Elrolix.Druid.Common.", StringComparison.Ordinal);
             case 'F':
                 return className.StartsWith("FluentResults.", StringComparison.Ordinal);
             case 'G':
@@ -57,10 +59,6 @@ public class MarkKnownLibraries : ITraceTransformer
                        className == "Newtonsoft.Json.JsonConvert";
             case 'P':
                 return className.StartsWith("Pgvector.", StringComparison.Ordinal);
-            // Names here start with 'T', so under case 'R' they can never match a class name.
-            case 'R':
-                return className.StartsWith("Elrolix.Druid4Net.", StringComparison.Ordinal) ||
-                       className.StartsWith("Elrolix.Druid.Common.", StringComparison.Ordinal);
             case 'S':
                 return className.StartsWith("StackExchange.", StringComparison.Ordinal) ||
                        className.StartsWith("Swashbuckle.AspNetCore.Swagger", StringComparison.Ordinal);

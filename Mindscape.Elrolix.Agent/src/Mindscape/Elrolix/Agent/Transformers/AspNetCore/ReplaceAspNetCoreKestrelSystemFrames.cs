@@ -20,10 +20,10 @@ namespace Mindscape.Elrolix.Agent.Transformers.AspNetCore
         public void Transform(MethodPair method, ITransformerContext context)
         {
             var entryPointMethod = context.Trace.FindMethodInfo(context.Trace.EntryPoint.FunctionId);
-            // The guard checks the scoping class, but the Kestrel replacement sets an empty class
-            // name, so a trace already relabelled here passes the check again and is relabelled
-            // once more.
-            if (entryPointMethod != null && entryPointMethod.ClassName == AspNetRequestScopingClassName)
+            // Once the entry point shows the scoping class or this Kestrel label, a later match does
+            // nothing, so several matching frames in one trace yield one replacement.
+            if (entryPointMethod != null && (entryPointMethod.ClassName == AspNetRequestScopingClassName
+                || (string.IsNullOrEmpty(entryPointMethod.ClassName) && entryPointMethod.MethodName == AspNetCoreKestrelScopingMethodName)))
             {
                 return;
             }

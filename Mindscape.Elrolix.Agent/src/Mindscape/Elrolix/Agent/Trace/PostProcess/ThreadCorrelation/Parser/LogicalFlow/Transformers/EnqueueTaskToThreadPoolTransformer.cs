@@ -83,14 +83,12 @@ namespace Mindscape.Elrolix.Agent.Trace.PostProcess.ThreadCorrelation.Parser.Log
                 if (nextFrame.Action == FrameAction.CompletesTask && nextFrame.ChildCount == 1 && nextFrame.Children[0].Action == FrameAction.PushContinuation)
                 {
                     frame.ContinuationTaskId = nextFrame.Children[0].TaskInstanceId;
-                    // Reparents so that the CompletesTask wraps the enqueue as its only child and
-                    // takes the enqueue's old place at the front of the parent. The push child's
-                    // task ID has already been copied onto the enqueue.
+                    // The CompletesTask wraps the enqueue as its only child and is returned, so
+                    // the caller puts it in the enqueue's place. The push child's task ID has
+                    // already been copied onto the enqueue.
                     nextFrame.Children.Remove(nextFrame.Children[0]);
                     nextFrame.Parent.Children.Remove(nextFrame);
-                    frame.Parent.Children.Insert(0, nextFrame);
                     nextFrame.Parent = frame.Parent;
-                    frame.Parent.Children.Remove(frame);
                     nextFrame.Children.Add(frame);
                     frame.Parent = nextFrame;
 
