@@ -22,8 +22,7 @@ namespace Mindscape.Elrolix.Agent.Transformers.AspNetCore
             var entryPointMethod = context.Trace.FindMethodInfo(context.Trace.EntryPoint.FunctionId);
             // Once the entry point shows the scoping class or this Kestrel label, a later match does
             // nothing, so several matching frames in one trace yield one replacement.
-            if (entryPointMethod != null && (entryPointMethod.ClassName == AspNetRequestScopingClassName
-                || (string.IsNullOrEmpty(entryPointMethod.ClassName) && entryPointMethod.MethodName == AspNetCoreKestrelScopingMethodName)))
+            if (entryPointMethod != null && (entryPointMethod.ClassName == AspNetRequestScopingClassName || entryPointMethod.MethodName == AspNetCoreKestrelScopingMethodName))
             {
                 return;
             }
