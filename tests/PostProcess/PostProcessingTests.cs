@@ -199,4 +199,46 @@ public class PostProcessingTests
         Assert.Same(enqueue, Assert.Single(completes.Children));
         Assert.Equal(42, enqueue.ContinuationTaskId);
     }
+
+    private static HttpTraceDetails DotNetCoreTrace(int id) => new(id, 1, 1, "key")
+    {
+        LanguageType = LanguageType.DotNetCore,
+        Url = "https://shop.example.com/orders",
+        RuntimeDetails = new DotNetCoreRuntimeDetails { RuntimeVersion = new Version(8, 0) },
+        Frequency = 1_000_000L
+    };
+
+    [Fact]
+    public void OracleQueryTakesHostAndServiceFromADescriptorWithSpaces()
+    {
+        var trace = DotNetCoreTrace(15);
+        var root = Call(trace, null, "Shop.Controllers.OrdersController", "Update", 0, 5000, MethodCallSource.User);
+        Call(trace, root, "Oracle.DataAccess.Client.OracleConnection", ".ctor", 10, 1, instanceId: 9, arguments:
+            ("connectionString", "Data Source = (DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=db1)(PORT=1521)) (CONNECT_DATA=(SERVICE_NAME=orcl)));User Id=app"));
+        Call(trace, root, "Oracle.DataAccess.Client.OracleCommand", ".ctor", 20, 1, instanceId: 7, arguments: [("cmdText", "UPDATE ORDERS SET STATE = 1"), ("conn", 9L)]);
+        Call(trace, root, "Oracle.DataAccess.Client.OracleCommand", "ExecuteNonQuery", 30, 100, instanceId: 7);
+
+        var query = Assert.Single(PostProcess(new DetailsBundle(trace) { ProcessType = ProcessType.AspNetCore }).PrimaryTrace.Queries);
+
+        Assert.Equal(("db1", "orcl"), (query.Host, query.Database));
+    }
+
+    [Fact]
+    public void RedisCommandsTakeHostAndDatabaseFromTheParsedOptionsTheyConnectedWith()
+    {
+        var trace = DotNetCoreTrace(16);
+        var root = Call(trace, null, "Shop.Controllers.CartsController", "Get", 0, 5000, MethodCallSource.User);
+        Call(trace, root, "StackExchange.Redis.ConfigurationOptions", "Parse", 10, 1, returnValue: 31L,
+            arguments: ("configuration", "cache1:6379,password=secret,defaultDatabase=2"));
+        var connect = Call(trace, root, "StackExchange.Redis.ConnectionMultiplexer", "Connect", 20, 1, returnValue: 41L, arguments: ("configuration", 31L));
+        connect.Arguments[0].Type = VariableType.Object;
+        Call(trace, root, "StackExchange.Redis.ConnectionMultiplexer", "GetDatabase", 30, 1, instanceId: 41, returnValue: 51L);
+        Call(trace, root, "StackExchange.Redis.RedisDatabase", "StringGet", 40, 5, instanceId: 51);
+        Call(trace, root, "StackExchange.Redis.RedisDatabase", "StringSet", 50, 5, instanceId: 51);
+
+        var queries = PostProcess(new DetailsBundle(trace) { ProcessType = ProcessType.AspNetCore }).PrimaryTrace.Queries;
+
+        Assert.Equal(new[] { "GET", "SET" }, queries.Select(q => q.CommandText));
+        Assert.All(queries, q => Assert.Equal(("cache1:6379", "2"), (q.Host, q.Database)));
+    }
 }

@@ -146,6 +146,26 @@ public class TraceManagerTests
     }
 
     [Fact]
+    public async Task ATcpAcknowledgementIsWrittenBackAsUtf8()
+    {
+        var port = TestSupport.FreePort();
+        using var stop = new CancellationTokenSource();
+        var listening = new TcpReceiver(NullLogger<TcpReceiver>.Instance).Listen(new TcpReceiver.TcpConfig { ListeningPort = port },
+            (_, _) => Task.FromResult<Acknowledgement?>(new Acknowledgement("reçu")), stop.Token);
+
+        using (var client = new TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            await client.GetStream().WriteAsync(SampleCommands()[0]);
+            var reply = new byte[16];
+            var read = await client.GetStream().ReadAsync(reply).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("reçu", System.Text.Encoding.UTF8.GetString(reply, 0, read));
+        }
+        stop.Cancel();
+        await listening;
+    }
+
+    [Fact]
     public void AFrequencyUpdateReachesOnlyTheTracesOfItsOwnProcess()
     {
         var manager = CreateManager();

@@ -160,9 +160,7 @@ public sealed class TcpReceiver(ILogger<TcpReceiver> logger)
         // own.
         if (ack?.IsAcknowledged == true)
         {
-            // Sizing by character count assumes one byte per character, which holds only for ASCII
-            // messages.
-            var outBytes = new byte[ack.Message!.Length].AsMemory();
+            var outBytes = new byte[Encoding.UTF8.GetByteCount(ack.Message!)].AsMemory();
             Encoding.UTF8.GetBytes(ack.Message.AsSpan(), outBytes.Span);
             await stream.WriteAsync(outBytes, token);
         }

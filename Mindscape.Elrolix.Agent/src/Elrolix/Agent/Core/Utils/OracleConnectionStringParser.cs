@@ -19,7 +19,7 @@ public class OracleConnectionStringParser : ConnectionStringParser
         if (!string.IsNullOrEmpty(connectionString))
         {
             // Splits naively on ';' and '=', so values containing ';' are cut short; segments
-            // without '=' are ignored.
+            // without '=' are ignored. Spaces around the '=' are dropped.
             var segments = connectionString.Split(new[] {';'});
 
             foreach (var segment in segments)
@@ -27,7 +27,7 @@ public class OracleConnectionStringParser : ConnectionStringParser
                 var datum = segment.Split(new[] {"="}, 2, StringSplitOptions.None);
                 if (datum.Length == 2)
                 {
-                    ProcessConnectionStringSegment(queryInfo, datum[0].ToLowerInvariant(), datum[1]);
+                    ProcessConnectionStringSegment(queryInfo, datum[0].Trim().ToLowerInvariant(), datum[1].Trim());
                 }
             }
         }
@@ -84,9 +84,9 @@ public class OracleConnectionStringParser : ConnectionStringParser
             var nested = 0;
             var current = 1;
 
-            // Walks balanced groups: each time depth returns to zero, the text inside that group
-            // is searched, and the scan jumps two characters past ')' on the assumption that the
-            // next group starts right after it.
+            // Walks balanced groups: each time a ')' returns depth to zero, the text inside that
+            // group is searched, and the next group starts after the next '(', whatever lies
+            // between the two.
             for (var i = 0; i < text.Length; i++)
             {
                 if (text[i] == '(')
@@ -98,7 +98,7 @@ public class OracleConnectionStringParser : ConnectionStringParser
                     nested--;
                 }
 
-                if (nested == 0)
+                if (nested == 0 && text[i] == ')')
                 {
                     var value = ExtractField(text.Substring(current, i - current), key);
                     if (value != null)
@@ -106,7 +106,7 @@ public class OracleConnectionStringParser : ConnectionStringParser
                         return value;
                     }
 
-                    current = i + 2;
+                    current = text.IndexOf('(', i) + 1;
                 }
             }
 

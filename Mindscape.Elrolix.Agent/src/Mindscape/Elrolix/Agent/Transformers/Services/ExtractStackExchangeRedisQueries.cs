@@ -412,13 +412,14 @@ namespace Mindscape.Elrolix.Agent.Transformers.Services
             }
 
             // Only Connect and ConnectAsync calls are scrubbed. A configuration object argument is
-            // emptied and recorded as Null so that none of its contents reach the trace.
+            // emptied and recorded as Null so that none of its contents reach the trace; one that
+            // holds only its instance id is kept, as that id leads to its Parse call.
             foreach (var connect in connectionCalls.Where(call => IsConnectMethod(call.MethodInfo.MethodName)))
             {
                 var configurationArgument = connect.Call.Arguments?.FirstOrDefault(argument =>
                     argument.Name == "configuration" && argument.Type == VariableType.Object);
 
-                if (configurationArgument != null)
+                if (configurationArgument != null && GetInstanceId(configurationArgument) == 0)
                 {
                     configurationArgument.Clear();
                     configurationArgument.ClassName = null;
