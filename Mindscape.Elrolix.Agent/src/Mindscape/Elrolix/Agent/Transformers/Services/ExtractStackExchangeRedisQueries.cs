@@ -206,9 +206,9 @@ namespace Mindscape.Elrolix.Agent.Transformers.Services
         {
             var connectionCalls = context.GetByClassName(StackExchangeConnectionClassName);
             var configurationParseCalls = context.GetByClassName("StackExchange.Redis.ConfigurationOptions");
-            // This runs before the UNKNOWN check, so configuration objects on Connect calls are
-            // blanked on every handled call, even when the command itself is not turned into a
-            // query.
+            // This runs before the UNKNOWN check, so configuration objects on Connect calls (all but
+            // a bare instance id) are blanked on every handled call, even when the command itself
+            // is not turned into a query.
             RemoveUnsafeConfigurationObjects(connectionCalls);
             var command = GetCommandFromMethodName(method.MethodInfo.MethodName);
 
